@@ -79,7 +79,7 @@ namespace Hellmets.Core.ECS.Entities
         }
         
         /// <summary>
-        /// Type and enter delay are not sent; ApplyDeltaSnapshot keeps the local values.
+        /// The enter delay is not sent; ApplyDeltaSnapshot keeps the local value.
         /// </summary>
         public VehicleModel CreateSnapshot()
         {
@@ -96,7 +96,8 @@ namespace Hellmets.Core.ECS.Entities
                 _turretInput = _turretInput,
                 _gunInput = _gunInput,
                 _towedBoxId0 = _towedBoxId0,
-                _towedBoxId1 = _towedBoxId1
+                _towedBoxId1 = _towedBoxId1,
+                _type = _type
             };
         }
 
@@ -114,6 +115,7 @@ namespace Hellmets.Core.ECS.Entities
             _gunInput = data._gunInput;
             _towedBoxId0 = data._towedBoxId0;
             _towedBoxId1 = data._towedBoxId1;
+            _type = data._type;
         }
     }
 }
