@@ -107,7 +107,7 @@ namespace Hellmets.Core.ECS.Extensions
             return move - direction * Vector3.Dot(move, direction);
         }
 
-        public static float GetDistance(Vector3 v1, Vector3 v2)
+        public static float GetDistance(this Vector3 v1, Vector3 v2)
         {
             return (v1 - v2).Length();
         }

@@ -86,7 +86,7 @@ public class AttackSystem : SimulationSystem
                 hellmet._id, hellmet._vehicleId,
                 vehicle._position + Vector3.UnitY * TankFireHeight + barrelDirection * 1.4f,
                 barrelDirection,
-                10f, world.ScaleDamage(3), attackEvent._playerId);
+                10f, world.ScaleDamage(3, hellmet._isSuper), attackEvent._playerId);
         }
         else
         {

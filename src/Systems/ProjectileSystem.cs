@@ -1,6 +1,7 @@
 using System;
 using System.Numerics;
 using Hellmets.Core.ECS.Entities;
+using Hellmets.Core.ECS.Extensions;
 using Hellmets.Core.ECS.Events.DespawnEvents;
 using Hellmets.Core.ECS.Types;
 using Hellmets.Core.ECS.Utils;

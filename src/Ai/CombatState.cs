@@ -1,0 +1,7 @@
+namespace Hellmets.Core.ECS.Ai;
+
+public enum CombatState : byte
+{
+    None,
+    Attacking
+}

@@ -1,0 +1,8 @@
+namespace Hellmets.Core.Networking.Types.Types;
+
+public enum EndGameReason : byte
+{
+    LastTeamStanding,
+    TimeUp,
+    Draw
+}

@@ -1,0 +1,7 @@
+namespace Hellmets.Core.ECS.Types;
+
+public enum WeaponSetId : byte
+{
+    Standard,
+    AssaultSquad
+}
