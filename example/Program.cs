@@ -22,10 +22,10 @@ var host = new MatchHost(new WorldParams
 {
     _playerBasePositions = [new ShortVector2(8, 8), new ShortVector2(31, 31)],
     _playerBaseHousePositions = [new ShortVector2(3, 8), new ShortVector2(36, 31)],
-    _towerPositions = [new ShortVector2(12, 4), new ShortVector2(27, 35)],
+    _towerPositions = [new ShortVector2(14, 10), new ShortVector2(27, 35)],
     _towerOwners = [1, 2],
     _botBases = [false, true],
-    _boxSpawner = [new Vector2(8, 14), new Vector2(31, 25)],
+    _boxSpawner = [new Vector2(9, 3), new Vector2(31, 25)],
     _maxHellmetsPerPlayer = 6, _startHellmets = 2, _width = Size, _height = Size, _heightMap = heightMap,
     _maxTicks = Seconds * TicksPerSecond, _maxBoxes = 48, _maxItems = 48, _maxVehicles = 4, _maxProjectiles = 32,
     _weaponSet = WeaponSetId.Standard
@@ -67,42 +67,50 @@ Console.WriteLine($"Match over: {reason}, winner base {winner}");
 foreach (var score in world.BuildScores())
     Console.WriteLine($"  base {score._baseId}: {score._kills} kills, {score._deaths} deaths");
 
-// Base 1's player: sets a QuadFloor order, walks and jumps, then keeps carrying the nearest free
-// box onto its surface.
+// Base 1's player: walks and jumps, then keeps building a DoubleFloor on its surface (slots 2 and
+// 1, the south row) from the nearest free boxes, and smashes each finished build for its reward.
 static Intent ScriptedPlayer(World world, int tick)
 {
-    if (tick == 0)
-        return new Intent { _switchTask = true, _buildOrder = BoxBuildType.QuadFloor };
-    if (tick < 2 * TicksPerSecond)
-        return new Intent { _move = new Vector2(1f, 0f), _look = new Vector2(1f, 0f), _jump = tick == TicksPerSecond };
-
     var playerBase = world._bases[0];
     if (playerBase._activeHellmetIndex < 0)
         return default;
+    if (playerBase._boxOrderType == BoxBuildType.Free)
+        return new Intent { _switchTask = true, _buildOrder = BoxBuildType.DoubleFloor };
+    if (tick < 2 * TicksPerSecond)
+        return new Intent { _move = new Vector2(1f, 0f), _look = new Vector2(1f, 0f), _jump = tick == TicksPerSecond };
+
     world.GetHellmetById(playerBase._hellmetIds[playerBase._activeHellmetIndex], out var me);
     var position = new Vector2(me._position.X, me._position.Z);
-
+    // Both slots lie in the row z 7..8; the player works on it from the south, facing +Z.
+    var spot = playerBase.GetPlacementSpot(playerBase._id);
     Vector2 goal;
+    var atGoal = new Intent { _look = Vector2.UnitY };
     if (me._carryingBoxId != 0)
     {
-        if (playerBase.GetPlacementSpot(playerBase._id) is not { } spot)
-            return new Intent { _carry = tick % 8 == 0 };
-        // Stand one cell short of the slot and face it: the drop lands one cell ahead.
-        if (Vector2.Distance(position, spot - Vector2.UnitY) < 0.3f)
-            return new Intent { _look = Vector2.UnitY, _carry = tick % 8 == 0 };
-        goal = spot - Vector2.UnitY;
+        goal = (spot ?? position + Vector2.UnitY) - Vector2.UnitY;
+        atGoal._carry = tick % 8 == 0;
+    }
+    else if (spot == null)
+    {
+        goal = new Vector2(playerBase._constructionSurface._x, playerBase._constructionSurface._y - 1.6f);
+        atGoal._destroy = me._boxInRangeId != 0 && me._boxInRangeId == playerBase._slots[2];
     }
     else
     {
-        if (me._boxInRangeId != 0)
-            return new Intent { _carry = tick % 8 == 0 };
-        var free = world.GetClosestUnusedBox(me, out var box);
-        if (free == -1)
+        if (world.GetClosestUnusedBox(me, out var box) == -1)
             return default;
         goal = new Vector2(box._position.X, box._position.Z);
+        if (me._boxInRangeId == box._id)
+            return new Intent { _carry = tick % 8 == 0 };
     }
 
     var toGoal = goal - position;
+    if (me._carryingBoxId != 0 || spot == null)
+    {
+        if (toGoal.Length() < 0.3f)
+            return atGoal;
+    }
+
     var move = toGoal.Length() > 1f ? Vector2.Normalize(toGoal) : toGoal;
     return new Intent { _move = move, _look = toGoal };
 }

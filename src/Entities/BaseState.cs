@@ -312,7 +312,7 @@ namespace Hellmets.Core.ECS.Entities
         /// Centres of the four floor cells around the surface centre. Any value other than 0..2
         /// gets cell 3's offset.
         /// </summary>
-        private static Vector2 GetFloorCellOffset(int floorSlot)
+        internal static Vector2 GetFloorCellOffset(int floorSlot)
         {
             return floorSlot switch
             {

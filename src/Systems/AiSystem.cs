@@ -222,8 +222,8 @@ public class AiSystem : SimulationSystem
             {
                 var switchTaskEvent = world._switchTaskEvents[se];
                 if (switchTaskEvent._baseId != baseId) continue;
-                // A wire byte past the enum must not become the base order.
-                if (switchTaskEvent._buildType > BoxBuildType.DoubleFloor) break;
+                // A wire byte past the last build shape (N included) must not become the base order.
+                if (switchTaskEvent._buildType > BoxBuildType.FullBox) break;
                 @base._boxOrderType = switchTaskEvent._buildType;
                 break;
             }
