@@ -72,9 +72,10 @@ namespace Hellmets.Core.ECS.Systems
                         var boxPosition = hellmetState._position + Vector3Extensions.Up * 1.5f + Vector3Extensions.RotateY(Vector3.UnitZ, hellmetState._yaw);
                         var boxGridPosition = Utils.Algorithms.ConvertPositionToGrid(boxPosition);
 
-                        // On steep ground or while airborne the box is thrown instead of placed:
-                        // hellmet velocity plus 2 forward and 3 up.
-                        if (world.GetIsTooSteep(boxGridPosition._x, boxGridPosition._y) || !hellmetState._isGrounded)
+                        // On steep ground, while airborne or when the event asks for a throw (firing
+                        // while carrying) the box is thrown instead of placed: hellmet velocity plus
+                        // 2 forward and 3 up.
+                        if (world.GetIsTooSteep(boxGridPosition._x, boxGridPosition._y) || !hellmetState._isGrounded || pickupDropEvent._throw)
                         {
                             boxState._linearVelocity = hellmetState._linearVelocity + Vector3Extensions.RotateY(Vector3.UnitZ, hellmetState._yaw) * 2 + Vector3Extensions.Up * 3;
                             boxState._externalVelocity = Vector3.Zero;

@@ -2,13 +2,160 @@ using System;
 using System.Numerics;
 using Hellmets.Core.ECS.Entities;
 using Hellmets.Core.ECS.Events;
+using Hellmets.Core.ECS.Events.DespawnEvents;
+using Hellmets.Core.ECS.Extensions;
+using Hellmets.Core.ECS.Utils;
+using Hellmets.Core.Networking.Types.Types.SnapshotTemplates;
 
 namespace Hellmets.Core.ECS.Types;
 
+/// <summary>
+/// One ray: the nearest damageable hellmet on foot or vehicle it reaches within Range takes the
+/// damage. Terrain only shortens the drawn beam, as for the shotgun.
+/// </summary>
 public sealed class HitscanBehaviour : WeaponBehaviour
 {
-    public HitscanBehaviour(byte damage, float range, float falloffStart, float falloffEnd) { }
-    public override void Shoot(World world, ref HellmetState hellmet, AttackEvent attackEvent) => throw new NotImplementedException();
-    public static int ApplyFalloff(int fullDamage, float falloffStart, float falloffEnd, float distance) => throw new NotImplementedException();
-    public static void Resolve(World world, byte shooterHellmetId, byte sourceVehicleId, Vector3 origin, Vector3 direction, float range, int damage, byte ownerId) => throw new NotImplementedException();
+    /// <summary>
+    /// The muzzle height above the shooter's feet, the same as ShotgunBehaviour's beam origin.
+    /// </summary>
+    private const float MuzzleHeight = 1.32f;
+
+    /// <summary>
+    /// A hellmet is hit as a capsule from 0.5 to 1.5 above its feet with radius 0.5, so 0 to 2 in
+    /// all, as projectiles hit it.
+    /// </summary>
+    private const float HellmetRadius = 0.5f;
+
+    public HitscanBehaviour(byte damage, float range, float falloffStart, float falloffEnd)
+    {
+        Damage = damage;
+        Range = range;
+        FalloffStart = falloffStart;
+        FalloffEnd = falloffEnd;
+    }
+
+    public byte Damage { get; }
+    public float Range { get; }
+    public float FalloffStart { get; }
+    public float FalloffEnd { get; }
+
+    public override void Shoot(World world, ref HellmetState hellmet, AttackEvent attackEvent)
+    {
+        Vector3 forward = Vector3Extensions.Forward.RotateY(hellmet._yaw);
+        // One unit ahead of the shooter, as ShotgunBehaviour aims.
+        Vector3 origin = hellmet._position + Vector3.UnitY * MuzzleHeight + forward;
+        Fire(world, hellmet._id, 0, origin, forward, Range, world.ScaleDamage(Damage, hellmet._isSuper),
+            FalloffStart, FalloffEnd, attackEvent._playerId);
+    }
+
+    /// <summary>
+    /// Full damage up to falloffStart, then linearly down to half at falloffEnd and beyond, as blast
+    /// damage falls off in ProjectileSystem. Full damage everywhere when falloffEnd is not past
+    /// falloffStart.
+    /// </summary>
+    public static int ApplyFalloff(int fullDamage, float falloffStart, float falloffEnd, float distance)
+    {
+        if (falloffEnd <= falloffStart || distance <= falloffStart)
+            return fullDamage;
+
+        var past = Math.Min(1f, (distance - falloffStart) / (falloffEnd - falloffStart));
+        return (int)MathF.Round(fullDamage * (1f - 0.5f * past));
+    }
+
+    /// <summary>
+    /// A shot from a given origin, for the tank gun: the shooter and its own vehicle are never hit.
+    /// </summary>
+    public static void Resolve(World world, byte shooterHellmetId, byte sourceVehicleId, Vector3 origin,
+        Vector3 direction, float range, int damage, byte ownerId)
+    {
+        Fire(world, shooterHellmetId, sourceVehicleId, origin, direction, range, damage, 0f, 0f, ownerId);
+    }
+
+    private static void Fire(World world, byte shooterHellmetId, byte sourceVehicleId, Vector3 origin,
+        Vector3 direction, float range, int damage, float falloffStart, float falloffEnd, byte ownerId)
+    {
+        byte hellmetTarget = 0;
+        byte vehicleTarget = 0;
+        float nearest = range;
+
+        for (int i = 0; i < world._hellmetCount; i++)
+        {
+            HellmetState target = world._hellmets[i];
+            // Riders are hit through their vehicle.
+            if (target._id == shooterHellmetId || target._vehicleId != 0 || !world.CanDamage(ownerId, target._baseId))
+                continue;
+            if (!Physics.RayCapsule(origin, direction, target._position + Vector3.UnitY * 0.5f,
+                    target._position + Vector3.UnitY * 1.5f, HellmetRadius, nearest, out float distance))
+                continue;
+
+            nearest = distance;
+            hellmetTarget = target._id;
+        }
+
+        for (int i = 0; i < world._vehicleCount; i++)
+        {
+            VehicleState vehicle = world._vehicles[i];
+            // As for blasts, an empty vehicle can always be hit, a driven one only by its rider's
+            // enemies.
+            if (vehicle._id == sourceVehicleId ||
+                vehicle._hellmetId != 0 && world.GetHellmetById(vehicle._hellmetId, out HellmetState rider) != -1 &&
+                !world.CanDamage(ownerId, rider._baseId))
+                continue;
+            if (!Physics.RayVehicle(origin, direction, vehicle._position, vehicle._rotationBottom, nearest,
+                    out float distance))
+                continue;
+
+            nearest = distance;
+            vehicleTarget = vehicle._id;
+            hellmetTarget = 0;
+        }
+
+        bool hit = hellmetTarget != 0 || vehicleTarget != 0;
+        int dealt = ApplyFalloff(damage, falloffStart, falloffEnd, nearest);
+        if (hellmetTarget != 0)
+            DamageHellmet(world, shooterHellmetId, hellmetTarget, dealt, ownerId);
+        else if (vehicleTarget != 0)
+            DamageVehicle(world, vehicleTarget, dealt);
+
+        float drawLength = hit ? nearest : range;
+        bool surfaceHit = ShotgunBehaviour.TryFindTerrainHit(world, origin, direction, drawLength, out float terrainDistance);
+        if (surfaceHit)
+            drawLength = terrainDistance;
+
+        world._hitScanEvents.Add(new HitScanEvent
+        {
+            _origin = origin,
+            _direction = direction,
+            _length = drawLength,
+            _isHit = hit | surfaceHit,
+            _isSurfaceHit = surfaceHit,
+            _ownerId = ownerId,
+            _pelletCount = 1,
+            _sourceVehicleId = sourceVehicleId
+        });
+    }
+
+    private static void DamageHellmet(World world, byte shooterHellmetId, byte targetId, int damage, byte ownerId)
+    {
+        int index = world.GetHellmetById(targetId, out HellmetState target);
+        // Damage equal to health kills, so the byte cast below only sees damage under health.
+        if (target._health <= damage)
+        {
+            world.KillHellmet(shooterHellmetId, in target);
+            return;
+        }
+
+        target._health -= (byte)damage;
+        world._hellmets[index] = target;
+        world.RaiseCombatAlarm(target._baseId, ownerId);
+    }
+
+    private static void DamageVehicle(World world, byte vehicleId, int damage)
+    {
+        int index = world.GetVehicleById(vehicleId, out VehicleState vehicle);
+        vehicle._health -= (short)damage;
+        world._vehicles[index] = vehicle;
+        if (vehicle._health <= 0)
+            world._despawnEvents.Add(new VehicleDespawnEvent(vehicle._id));
+    }
 }

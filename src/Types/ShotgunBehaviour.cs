@@ -130,7 +130,7 @@ public sealed class ShotgunBehaviour : WeaponBehaviour
         hellmet._externalVelocity -= forward * Recoil;
     }
 
-    private static bool TryFindTerrainHit(World world, Vector3 origin, Vector3 direction, float maxDistance,
+    internal static bool TryFindTerrainHit(World world, Vector3 origin, Vector3 direction, float maxDistance,
         out float distance)
     {
         // Samples every 0.1 from the origin itself. Range 8.5 takes up to 85 samples. Points

@@ -1,0 +1,256 @@
+using System.Linq;
+using System.Numerics;
+using Hellmets.Core.ECS.Entities;
+using Hellmets.Core.ECS.MathTypes;
+using Hellmets.Core.ECS.Types;
+using Hellmets.Example;
+using Xunit;
+
+namespace Hellmets.Core.Tests;
+
+/// <summary>
+/// Jobs 7, 8 and the gun of 9. Base 1's player stands at (10.5, 10.5) facing +Z; base 2's hellmet
+/// stands the given distance ahead of it.
+/// </summary>
+public class CombatTests
+{
+    private static readonly Intent Fire = new() { _attack = true };
+
+    private static ref HellmetState At(MatchHost host, int baseIndex, int rosterIndex = 0)
+    {
+        var world = host._world;
+        var index = world.GetHellmetById(world._bases[baseIndex]._hellmetIds[rosterIndex], out _);
+        return ref world._hellmets[index];
+    }
+
+    private static MatchHost Duel(float enemyDistance, WeaponType weapon, byte startHellmets = 1, bool friendlyFire = false)
+    {
+        var worldParams = Worlds.Flat(startHellmets);
+        worldParams._friendlyFire = friendlyFire;
+        var host = new MatchHost(worldParams, bakeAiMap: false);
+        ref var player = ref At(host, 0);
+        player._position = new Vector3(10.5f, 0f, 10.5f);
+        player._weaponType = weapon;
+        At(host, 1)._position = new Vector3(10.5f, 0f, 10.5f + enemyDistance);
+        // Past the first cooldown of the match.
+        Worlds.Run(host, 130);
+        return host;
+    }
+
+    [Fact]
+    public void BareHandsHitTheNearestEnemyInReach()
+    {
+        var host = Duel(1.2f, WeaponType.None);
+        Worlds.Run(host, 1, Fire);
+        Assert.Equal(97, At(host, 1)._health);
+        Assert.Equal(At(host, 0)._id, host._world._meleeEvents.Single()._hellmetId);
+
+        var far = Duel(2f, WeaponType.None);
+        Worlds.Run(far, 1, Fire);
+        Assert.Equal(100, At(far, 1)._health);
+        Assert.Single(far._world._meleeEvents);
+    }
+
+    [Fact]
+    public void PistolAndRifleHitWithinTheirRangeOnly()
+    {
+        var pistol = Duel(8f, WeaponType.Pistol);
+        Worlds.Run(pistol, 1, Fire);
+        Assert.Equal(97, At(pistol, 1)._health);
+        Assert.Equal(99, At(pistol, 0)._ammo);
+        var shot = pistol._world._hitScanEvents.Single();
+        Assert.True(shot._isHit);
+        Assert.Equal((byte)1, shot._ownerId);
+        Assert.Equal(new Vector3(10.5f, 1.32f, 11.5f), shot._origin);
+
+        var outOfRange = Duel(12f, WeaponType.Pistol);
+        Worlds.Run(outOfRange, 1, Fire);
+        Assert.Equal(100, At(outOfRange, 1)._health);
+        Assert.False(outOfRange._world._hitScanEvents.Single()._isHit);
+        Assert.Equal(10f, outOfRange._world._hitScanEvents.Single()._length);
+
+        var rifle = Duel(12f, WeaponType.Rifle);
+        Worlds.Run(rifle, 1, Fire);
+        Assert.Equal(97, At(rifle, 1)._health);
+        Assert.Equal(98, At(rifle, 0)._ammo);
+    }
+
+    [Fact]
+    public void ShotgunHitsInItsConeWithFalloff()
+    {
+        var host = Duel(5f, WeaponType.Shotgun);
+        At(host, 1)._position += new Vector3(2f, 0f, 0f);
+        Worlds.Run(host, 1, Fire);
+
+        // 20 damage falls off from 1 to 8.5 units: at 5.39 units it is 20 * (1 - 0.5 * 4.39 / 7.5).
+        Assert.Equal(100 - 14, At(host, 1)._health);
+        Assert.Equal(6, host._world._hitScanEvents.Single()._pelletCount);
+        Assert.True(At(host, 0)._externalVelocity.Z < 0f);
+    }
+
+    [Theory]
+    [InlineData(WeaponType.Bazooka, 5f, 30)]
+    [InlineData(WeaponType.Granades, 10f, 120)]
+    [InlineData(WeaponType.Mortar, 9f, 120)]
+    public void ProjectileWeaponsLaunchShellsThatExplodeDamageAndPush(WeaponType weapon, float distance, int ticks)
+    {
+        var host = Duel(distance, weapon);
+        var world = host._world;
+
+        Worlds.Run(host, 1, Fire);
+        Assert.Equal(1, world._projectileCount);
+        Assert.Equal(100 - WeaponCatalog.Get(weapon).AmmoCost, At(host, 0)._ammo);
+
+        var pushed = false;
+        for (var i = 0; i < ticks && world._projectileCount > 0; i++)
+        {
+            Worlds.Run(host, 1);
+            pushed |= At(host, 1)._linearVelocity.Y > 0f;
+        }
+
+        Assert.Equal(0, world._projectileCount);
+        Assert.InRange(At(host, 1)._health, 80, 99);
+        Assert.True(pushed);
+    }
+
+    [Fact]
+    public void AlliesAreSparedUnlessFriendlyFireIsOn()
+    {
+        foreach (var friendlyFire in new[] { false, true })
+        {
+            var host = Duel(30f, WeaponType.Pistol, startHellmets: 2, friendlyFire);
+            At(host, 0, 1)._position = new Vector3(10.5f, 0f, 14.5f);
+            Worlds.Run(host, 1, Fire);
+            Assert.Equal(friendlyFire ? 97 : 100, At(host, 0, 1)._health);
+        }
+    }
+
+    [Fact]
+    public void KillDespawnsTheVictimDropsLootAndCounts()
+    {
+        var host = Duel(5f, WeaponType.Pistol);
+        var world = host._world;
+        At(host, 1)._health = 3;
+        At(host, 1)._weaponType = WeaponType.Bazooka;
+
+        Worlds.Run(host, 1, Fire);
+
+        Assert.Equal(0, world._bases[1]._hellmetCount);
+        Assert.Equal(1, world._hellmetCount);
+        var items = world._items.Take(world._itemCount).Select(item => item._itemType).ToArray();
+        Assert.Equal(ItemType.Bazooka, items[0]);
+        Assert.InRange(items.Length, 5, 6);
+        Assert.All(items.Skip(1), type => Assert.Contains(type, new[] { ItemType.Health, ItemType.Ammo }));
+        Assert.Equal((1, 0), (world._bases[0]._kills, world._bases[0]._deaths));
+        Assert.Equal((0, 1), (world._bases[1]._kills, world._bases[1]._deaths));
+    }
+
+    [Fact]
+    public void CooldownAndAmmoRefuseAShotWithoutCost()
+    {
+        var host = Duel(5f, WeaponType.Pistol);
+        Worlds.Run(host, 1, Fire);
+        Worlds.Run(host, 11, Fire);
+        Assert.Equal(97, At(host, 1)._health);
+        Assert.Equal(99, At(host, 0)._ammo);
+        Worlds.Run(host, 1, Fire);
+        Assert.Equal(94, At(host, 1)._health);
+
+        At(host, 0)._ammo = 0;
+        Worlds.Run(host, 20, Fire);
+        Assert.Equal(94, At(host, 1)._health);
+        Assert.Empty(host._world._hitScanEvents);
+    }
+
+    [Fact]
+    public void FiringWhileCarryingThrowsTheBox()
+    {
+        var host = Duel(30f, WeaponType.Pistol);
+        var world = host._world;
+        var boxId = world.GetFreeId();
+        world.SpawnBox(boxId, new Vector3(10.5f, 0.5f, 11.5f));
+        Worlds.Run(host, 1);
+        Worlds.Run(host, 1, new Intent { _carry = true });
+        Assert.Equal(boxId, At(host, 0)._carryingBoxId);
+
+        Worlds.Run(host, 1, Fire);
+
+        world.GetBoxById(boxId, out var thrown);
+        Assert.Equal(0, At(host, 0)._carryingBoxId);
+        Assert.Equal(3f, thrown._linearVelocity.Y, 3);
+        Assert.Equal(2f, thrown._linearVelocity.Z, 3);
+    }
+
+    [Fact]
+    public void FalloffIsFullBeforeItsStartAndHalfPastItsEnd()
+    {
+        Assert.Equal(20, HitscanBehaviour.ApplyFalloff(20, 0f, 0f, 50f));
+        Assert.Equal(20, HitscanBehaviour.ApplyFalloff(20, 5f, 2f, 4f));
+        Assert.Equal(20, HitscanBehaviour.ApplyFalloff(20, 1f, 9f, 1f));
+        Assert.Equal(15, HitscanBehaviour.ApplyFalloff(20, 1f, 9f, 5f));
+        Assert.Equal(10, HitscanBehaviour.ApplyFalloff(20, 1f, 9f, 30f));
+    }
+
+    [Fact]
+    public void TowerFiresRocketsAtEnemiesInRangeAndSightThenReloads()
+    {
+        var worldParams = Worlds.Flat();
+        worldParams._towerPositions = [new ShortVector2(16, 16)];
+        worldParams._towerOwners = [1];
+        var host = new MatchHost(worldParams, bakeAiMap: false);
+        var world = host._world;
+        // Its own base's hellmet next to it draws no fire.
+        At(host, 0)._position = new Vector3(16f, 0f, 19f);
+        At(host, 1)._position = new Vector3(16f, 0f, 24f);
+        Worlds.Run(host, 2);
+        Assert.Equal(0, world._projectileCount);
+
+        At(host, 1)._position = new Vector3(20f, 0f, 20f);
+        Worlds.Run(host, 1);
+        Assert.Equal(ProjectileType.Rocket, world._projectiles[0]._projectileType);
+        Assert.True(world._projectiles[0]._fromTower);
+        var firedAt = world._tick;
+
+        var damaged = false;
+        while (world._tick < firedAt + 127)
+        {
+            Worlds.Run(host, 1);
+            damaged |= At(host, 1)._health < 100;
+            Assert.True(world._projectileCount <= 1);
+        }
+
+        Assert.True(damaged);
+        // Back in range after the blast's knockback.
+        At(host, 1)._position = new Vector3(20f, 0f, 20f);
+        Worlds.Run(host, 1);
+        Assert.Equal(1, world._projectileCount);
+    }
+
+    [Fact]
+    public void TankGunHitsAnEnemyAheadButNeverItsOwnVehicle()
+    {
+        var host = Duel(6f, WeaponType.None);
+        var world = host._world;
+        var tankId = world.GetFreeId();
+        world.SpawnVehicle(tankId, new Vector3(10.5f, 0f, 12f), VehicleType.Tank);
+        Worlds.Run(host, 97);
+        Worlds.Run(host, 1, new Intent { _action = true });
+        Assert.Equal(tankId, At(host, 0)._vehicleId);
+
+        Worlds.Run(host, 1, Fire);
+
+        Assert.Equal(97, At(host, 1)._health);
+        var shot = world._hitScanEvents.Single();
+        Assert.Equal(tankId, shot._sourceVehicleId);
+        Assert.True(shot._isHit);
+
+        // From inside its own hull the gun passes through it to the enemy's tank behind.
+        At(host, 1)._position = new Vector3(20f, 0f, 20f);
+        var enemyTank = world.GetFreeId();
+        world.SpawnVehicle(enemyTank, new Vector3(10.5f, 0f, 20f), VehicleType.Tank);
+        HitscanBehaviour.Resolve(world, At(host, 0)._id, tankId, new Vector3(10.5f, 1f, 12f), Vector3.UnitZ, 10f, 3, 1);
+        world.GetVehicleById(tankId, out var own);
+        world.GetVehicleById(enemyTank, out var enemy);
+        Assert.Equal((300, 297), (own._health, enemy._health));
+    }
+}
