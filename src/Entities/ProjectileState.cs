@@ -43,10 +43,12 @@ namespace Hellmets.Core.ECS.Entities
         public byte _ownerId { readonly get => _ownerIdValue; set => _ownerIdValue = value; }
         
         /// <summary>
-        /// Owner id and tower origin are left unchanged when a snapshot is applied.
+        /// The owner is taken from the snapshot's prediction id, where the snapshot carries it; the
+        /// tower origin is left unchanged.
         /// </summary>
         public void ApplyDeltaSnapshot(ProjectileModel snapshot)
         {
+            _ownerId = snapshot._predictionId._ownerId ?? 0;
             _id = snapshot._id;
             _position = snapshot._position;
             _linearVelocity = snapshot._linearVelocity;
