@@ -29,7 +29,7 @@ var host = new MatchHost(new WorldParams
     _maxHellmetsPerPlayer = 6, _startHellmets = 2, _width = Size, _height = Size, _heightMap = heightMap,
     _maxTicks = Seconds * TicksPerSecond, _maxBoxes = 48, _maxItems = 48, _maxVehicles = 4, _maxProjectiles = 32,
     _weaponSet = WeaponSetId.Standard
-}, bakeAiMap: false, TicksPerSecond);
+}, bakeAiMap: true, TicksPerSecond);
 var world = host._world;
 // A client that mirrors the server through snapshot bytes.
 var client = world.Clone(world._tick);
@@ -59,7 +59,7 @@ while (!world.IsTimeUp())
     var bytes = host.WriteSnapshot();
     var snapshot = MatchHost.ReadSnapshot(bytes);
     client.ApplyDeltaSnapshot(snapshot);
-    Console.WriteLine($"  snapshot {bytes.Length} bytes, client matches: {!client.IsDifferent(snapshot)}");
+    Console.WriteLine($"  snapshot {bytes.Length} bytes, client matches: {!client.IsDifferent(snapshot, out var why)} {why}");
 }
 
 world.TryGetMatchResult(out var winner, out var reason);

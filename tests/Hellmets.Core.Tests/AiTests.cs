@@ -1,0 +1,218 @@
+using System;
+using System.Linq;
+using System.Numerics;
+using Hellmets.Core.ECS.Ai;
+using Hellmets.Core.ECS.Entities;
+using Hellmets.Core.ECS.MathTypes;
+using Hellmets.Core.ECS.Types;
+using Hellmets.Example;
+using Xunit;
+
+namespace Hellmets.Core.Tests;
+
+/// <summary>
+/// Job 12: bots and followers, with the AI map baked.
+/// </summary>
+public class AiTests
+{
+    private static ref HellmetState At(MatchHost host, int baseIndex, int rosterIndex = 0)
+    {
+        var world = host._world;
+        var index = world.GetHellmetById(world._bases[baseIndex]._hellmetIds[rosterIndex], out _);
+        return ref world._hellmets[index];
+    }
+
+    private static float FlatDistance(HellmetState a, HellmetState b)
+        => Vector2.Distance(new Vector2(a._position.X, a._position.Z), new Vector2(b._position.X, b._position.Z));
+
+    /// <summary>
+    /// A steep ridge along x 15..17 from the bottom edge up to z 24; the way around is above it.
+    /// </summary>
+    private static Hellmets.Core.Networking.Types.Lobby.WorldParams Ridge()
+    {
+        var worldParams = Worlds.Flat();
+        for (var z = 0; z <= 24; z++)
+            worldParams._heightMap[16, z] = 40;
+        return worldParams;
+    }
+
+    [Fact]
+    public void BotBaseBuildsItsOrderAndCashesItIn()
+    {
+        var worldParams = Worlds.Flat(startHellmets: 2);
+        worldParams._botBases = [false, true];
+        var host = new MatchHost(worldParams);
+        var world = host._world;
+        At(host, 0)._position = new Vector3(2f, 0f, 2f);
+
+        var placed = false;
+        var cashedIn = false;
+        for (var tick = 0; tick < 64 * 60 && !cashedIn; tick++)
+        {
+            host.Tick();
+            var bot = world._bases[1];
+            placed |= bot._slots.Any(id => id != 0);
+            cashedIn = bot._hellmetCount > 2 || world._vehicleCount > 0 ||
+                       world._items.Take(world._itemCount).Any(item => item._position.Z > 16f);
+        }
+
+        Assert.True(placed);
+        Assert.True(cashedIn);
+    }
+
+    [Fact]
+    public void BotAttacksAnEnemyInAggroRange()
+    {
+        var worldParams = Worlds.Flat();
+        worldParams._botBases = [false, true];
+        var host = new MatchHost(worldParams);
+        var world = host._world;
+        At(host, 1)._weaponType = WeaponType.Pistol;
+        At(host, 0)._position = At(host, 1)._position + new Vector3(-6f, 0f, 0f);
+
+        var attacks = 0;
+        for (var tick = 0; tick < 64 * 5; tick++)
+        {
+            host.Tick();
+            attacks += world._attackEvents.Count(e => e._playerId == 2);
+        }
+
+        Assert.True(attacks > 0);
+        Assert.True(At(host, 0)._health < 100);
+    }
+
+    [Fact]
+    public void FollowerCatchesUpWithItsPlayer()
+    {
+        var host = new MatchHost(Worlds.Flat(startHellmets: 2));
+        At(host, 0)._position = new Vector3(20.5f, 0f, 8.5f);
+        Assert.True(FlatDistance(At(host, 0), At(host, 0, 1)) > 10f);
+
+        Worlds.Run(host, 64 * 4);
+
+        Assert.InRange(FlatDistance(At(host, 0), At(host, 0, 1)), 0f, 5f);
+    }
+
+    [Fact]
+    public void FollowerFetchesBoxesForItsBasesOrder()
+    {
+        var host = new MatchHost(Worlds.Flat(startHellmets: 2));
+        var world = host._world;
+        At(host, 0)._position = new Vector3(14.5f, 0f, 4.5f);
+        world.SpawnBox(world.GetFreeId(), new Vector3(10.5f, 0.5f, 12.5f));
+        Worlds.Run(host, 1, new Intent { _switchTask = true, _buildOrder = BoxBuildType.DoubleFloor });
+
+        Worlds.Run(host, 64 * 8);
+
+        Assert.Contains(world._bases[0]._slots, id => id != 0);
+    }
+
+    [Fact]
+    public void PathGoesAroundASteepRidgeAndTheWalkerGetsThere()
+    {
+        var worldParams = Ridge();
+        worldParams._startHellmets = 2;
+        var host = new MatchHost(worldParams);
+        var world = host._world;
+        At(host, 0)._position = new Vector3(22.5f, 0f, 8.5f);
+        At(host, 0, 1)._position = new Vector3(10.5f, 0f, 8.5f);
+        // No enemy on the way to pick a fight with.
+        world.DespawnHellmet(world._bases[1]._hellmetIds[1]);
+        world.DespawnHellmet(world._bases[1]._hellmetIds[0]);
+
+        var crossedRidge = false;
+        for (var tick = 0; tick < 64 * 10; tick++)
+        {
+            Worlds.Run(host, 1);
+            var follower = At(host, 0, 1);
+            crossedRidge |= follower._position.X is > 15f and < 17f && follower._position.Z < 25f;
+        }
+
+        Assert.False(crossedRidge);
+        Assert.InRange(FlatDistance(At(host, 0), At(host, 0, 1)), 0f, 5f);
+    }
+
+    [Fact]
+    public void PlannedPathAvoidsBlockedCellsAndFailsWithoutAWay()
+    {
+        var worldParams = Ridge();
+        worldParams._towerPositions = [new ShortVector2(8, 20)];
+        worldParams._towerOwners = [1];
+        var world = new MatchHost(worldParams)._world;
+        var walker = new HellmetState { _position = new Vector3(10.5f, 0f, 8.5f) };
+
+        HellmetStateMachine.SetPath(world, ref walker, new Vector2(22.5f, 8.5f));
+
+        var path = walker._hellmetAi._path;
+        Assert.True(walker._hellmetAi._hasPath);
+        Assert.Equal(world.CoordToIndex(22, 8), path[^1]);
+        Assert.All(path, index => Assert.False(world._pathNodes[index]._blocked));
+        Assert.Contains(path, index => world._pathNodes[index]._y > 24);
+
+        // Steep, under a house, next to a tower, on the border.
+        Assert.True(world._pathNodes[world.CoordToIndex(16, 5)]._blocked);
+        Assert.True(world._pathNodes[world.CoordToIndex(4, 16)]._blocked);
+        Assert.True(world._pathNodes[world.CoordToIndex(8, 20)]._blocked);
+        Assert.True(world._pathNodes[world.CoordToIndex(0, 5)]._blocked);
+        Assert.False(world._pathNodes[world.CoordToIndex(12, 12)]._blocked);
+
+        HellmetStateMachine.SetPath(world, ref walker, new Vector2(16.5f, 5.5f));
+        Assert.False(walker._hellmetAi._hasPath);
+    }
+
+    [Fact]
+    public void CombatLastsWhileAThreatOrTimerHoldsAndTheWeaponCanFire()
+    {
+        var worldParams = Worlds.Flat();
+        worldParams._botBases = [false, true];
+        var world = new MatchHost(worldParams)._world;
+        var bot = new HellmetState { _id = 99, _baseId = 2, _weaponType = WeaponType.Pistol, _ammo = 50, _health = 100 };
+        bot._position = world._bases[1]._constructionSurface is var surface ? new Vector3(surface._x, 0f, surface._y) : default;
+
+        HellmetStateMachine.DecideTask(world, world._bases[1], ref bot, false);
+        Assert.Equal(CombatState.None, bot._hellmetAi._combatState);
+
+        bot._hellmetAi._alarmTimer = 1f;
+        HellmetStateMachine.DecideTask(world, world._bases[1], ref bot, false);
+        Assert.Equal(CombatState.Attacking, bot._hellmetAi._combatState);
+
+        bot._ammo = 0;
+        HellmetStateMachine.DecideTask(world, world._bases[1], ref bot, false);
+        Assert.Equal(CombatState.None, bot._hellmetAi._combatState);
+
+        // An enemy a squad member can see pulls the bot in without any timer.
+        bot._ammo = 50;
+        bot._hellmetAi._alarmTimer = 0f;
+        world.GetHellmetById(world._bases[1]._hellmetIds[0], out var member);
+        world._hellmets[world.GetHellmetById(world._bases[0]._hellmetIds[0], out _)]._position = member._position + new Vector3(8f, 0f, 0f);
+        HellmetStateMachine.DecideTask(world, world._bases[1], ref bot, false);
+        Assert.Equal(CombatState.Attacking, bot._hellmetAi._combatState);
+    }
+
+    [Fact]
+    public void BotInATankDrivesAndFiresAtAnEnemyInRange()
+    {
+        var worldParams = Worlds.Flat();
+        worldParams._botBases = [false, true];
+        var host = new MatchHost(worldParams);
+        var world = host._world;
+        var tankId = world.GetFreeId();
+        world.SpawnVehicle(tankId, new Vector3(20.5f, 0f, 20.5f), VehicleType.Tank);
+        ref var bot = ref At(host, 1);
+        bot._vehicleId = tankId;
+        world._vehicles[0]._hellmetId = bot._id;
+        At(host, 0)._position = new Vector3(12.5f, 0f, 24.5f);
+
+        var start = world._vehicles[0]._position;
+        var fired = 0;
+        for (var tick = 0; tick < 64 * 4; tick++)
+        {
+            host.Tick();
+            fired += world._hitScanEvents.Count(e => e._sourceVehicleId == tankId);
+        }
+
+        Assert.True(fired > 0);
+        Assert.True(At(host, 0)._health < 100);
+        Assert.NotEqual(start, world._vehicles[0]._position);
+    }
+}
