@@ -1742,6 +1742,9 @@ public class World
 		WeaponType.Pistol => ItemType.Pistol,
 		WeaponType.Bazooka => ItemType.Bazooka,
 		WeaponType.Granades => ItemType.Granades,
+		WeaponType.Rifle => ItemType.Rifle,
+		WeaponType.Mortar => ItemType.Mortar,
+		WeaponType.Shotgun => ItemType.Shotgun,
 		_ => ItemType.Ammo,
 	};
 

@@ -131,14 +131,14 @@ public class CombatTests
         var host = Duel(5f, WeaponType.Pistol);
         var world = host._world;
         At(host, 1)._health = 3;
-        At(host, 1)._weaponType = WeaponType.Bazooka;
+        At(host, 1)._weaponType = WeaponType.Rifle;
 
         Worlds.Run(host, 1, Fire);
 
         Assert.Equal(0, world._bases[1]._hellmetCount);
         Assert.Equal(1, world._hellmetCount);
         var items = world._items.Take(world._itemCount).Select(item => item._itemType).ToArray();
-        Assert.Equal(ItemType.Bazooka, items[0]);
+        Assert.Equal(ItemType.Rifle, items[0]);
         Assert.InRange(items.Length, 5, 6);
         Assert.All(items.Skip(1), type => Assert.Contains(type, new[] { ItemType.Health, ItemType.Ammo }));
         Assert.Equal((1, 0), (world._bases[0]._kills, world._bases[0]._deaths));
