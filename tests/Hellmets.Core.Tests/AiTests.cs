@@ -15,13 +15,6 @@ namespace Hellmets.Core.Tests;
 /// </summary>
 public class AiTests
 {
-    private static ref HellmetState At(MatchHost host, int baseIndex, int rosterIndex = 0)
-    {
-        var world = host._world;
-        var index = world.GetHellmetById(world._bases[baseIndex]._hellmetIds[rosterIndex], out _);
-        return ref world._hellmets[index];
-    }
-
     private static float FlatDistance(HellmetState a, HellmetState b)
         => Vector2.Distance(new Vector2(a._position.X, a._position.Z), new Vector2(b._position.X, b._position.Z));
 
@@ -43,7 +36,7 @@ public class AiTests
         worldParams._botBases = [false, true];
         var host = new MatchHost(worldParams);
         var world = host._world;
-        At(host, 0)._position = new Vector3(2f, 0f, 2f);
+        Worlds.At(host, 0)._position = new Vector3(2f, 0f, 2f);
 
         var placed = false;
         var cashedIn = false;
@@ -67,8 +60,8 @@ public class AiTests
         worldParams._botBases = [false, true];
         var host = new MatchHost(worldParams);
         var world = host._world;
-        At(host, 1)._weaponType = WeaponType.Pistol;
-        At(host, 0)._position = At(host, 1)._position + new Vector3(-6f, 0f, 0f);
+        Worlds.At(host, 1)._weaponType = WeaponType.Pistol;
+        Worlds.At(host, 0)._position = Worlds.At(host, 1)._position + new Vector3(-6f, 0f, 0f);
 
         var attacks = 0;
         for (var tick = 0; tick < 64 * 5; tick++)
@@ -78,19 +71,19 @@ public class AiTests
         }
 
         Assert.True(attacks > 0);
-        Assert.True(At(host, 0)._health < 100);
+        Assert.True(Worlds.At(host, 0)._health < 100);
     }
 
     [Fact]
     public void FollowerCatchesUpWithItsPlayer()
     {
         var host = new MatchHost(Worlds.Flat(startHellmets: 2));
-        At(host, 0)._position = new Vector3(20.5f, 0f, 8.5f);
-        Assert.True(FlatDistance(At(host, 0), At(host, 0, 1)) > 10f);
+        Worlds.At(host, 0)._position = new Vector3(20.5f, 0f, 8.5f);
+        Assert.True(FlatDistance(Worlds.At(host, 0), Worlds.At(host, 0, 1)) > 10f);
 
         Worlds.Run(host, 64 * 4);
 
-        Assert.InRange(FlatDistance(At(host, 0), At(host, 0, 1)), 0f, 5f);
+        Assert.InRange(FlatDistance(Worlds.At(host, 0), Worlds.At(host, 0, 1)), 0f, 5f);
     }
 
     [Fact]
@@ -98,7 +91,7 @@ public class AiTests
     {
         var host = new MatchHost(Worlds.Flat(startHellmets: 2));
         var world = host._world;
-        At(host, 0)._position = new Vector3(14.5f, 0f, 4.5f);
+        Worlds.At(host, 0)._position = new Vector3(14.5f, 0f, 4.5f);
         world.SpawnBox(world.GetFreeId(), new Vector3(10.5f, 0.5f, 12.5f));
         Worlds.Run(host, 1, new Intent { _switchTask = true, _buildOrder = BoxBuildType.DoubleFloor });
 
@@ -114,8 +107,8 @@ public class AiTests
         worldParams._startHellmets = 2;
         var host = new MatchHost(worldParams);
         var world = host._world;
-        At(host, 0)._position = new Vector3(22.5f, 0f, 8.5f);
-        At(host, 0, 1)._position = new Vector3(10.5f, 0f, 8.5f);
+        Worlds.At(host, 0)._position = new Vector3(22.5f, 0f, 8.5f);
+        Worlds.At(host, 0, 1)._position = new Vector3(10.5f, 0f, 8.5f);
         // No enemy on the way to pick a fight with.
         world.DespawnHellmet(world._bases[1]._hellmetIds[1]);
         world.DespawnHellmet(world._bases[1]._hellmetIds[0]);
@@ -124,12 +117,12 @@ public class AiTests
         for (var tick = 0; tick < 64 * 10; tick++)
         {
             Worlds.Run(host, 1);
-            var follower = At(host, 0, 1);
+            var follower = Worlds.At(host, 0, 1);
             crossedRidge |= follower._position.X is > 15f and < 17f && follower._position.Z < 25f;
         }
 
         Assert.False(crossedRidge);
-        Assert.InRange(FlatDistance(At(host, 0), At(host, 0, 1)), 0f, 5f);
+        Assert.InRange(FlatDistance(Worlds.At(host, 0), Worlds.At(host, 0, 1)), 0f, 5f);
     }
 
     [Fact]
@@ -198,10 +191,10 @@ public class AiTests
         var world = host._world;
         var tankId = world.GetFreeId();
         world.SpawnVehicle(tankId, new Vector3(20.5f, 0f, 20.5f), VehicleType.Tank);
-        ref var bot = ref At(host, 1);
+        ref var bot = ref Worlds.At(host, 1);
         bot._vehicleId = tankId;
         world._vehicles[0]._hellmetId = bot._id;
-        At(host, 0)._position = new Vector3(12.5f, 0f, 24.5f);
+        Worlds.At(host, 0)._position = new Vector3(12.5f, 0f, 24.5f);
 
         var start = world._vehicles[0]._position;
         var fired = 0;
@@ -212,7 +205,7 @@ public class AiTests
         }
 
         Assert.True(fired > 0);
-        Assert.True(At(host, 0)._health < 100);
+        Assert.True(Worlds.At(host, 0)._health < 100);
         Assert.NotEqual(start, world._vehicles[0]._position);
     }
 }

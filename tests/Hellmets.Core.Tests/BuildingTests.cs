@@ -16,14 +16,6 @@ namespace Hellmets.Core.Tests;
 /// </summary>
 public class BuildingTests
 {
-    private static ref HellmetState Player(MatchHost host, int baseIndex = 0)
-    {
-        var world = host._world;
-        var playerBase = world._bases[baseIndex];
-        var index = world.GetHellmetById(playerBase._hellmetIds[playerBase._activeHellmetIndex], out _);
-        return ref world._hellmets[index];
-    }
-
     private static MatchHost Ordered(BoxBuildType order)
     {
         var host = new MatchHost(Worlds.Flat(), bakeAiMap: false);
@@ -39,16 +31,16 @@ public class BuildingTests
     private static byte CarryOnto(MatchHost host, int cellX, int cellZ)
     {
         var world = host._world;
-        ref var player = ref Player(host);
+        ref var player = ref Worlds.At(host, 0);
         player._position = new Vector3(3.5f, 0f, 3.5f);
         player._yaw = 0f;
         var boxId = world.GetFreeId();
         world.SpawnBox(boxId, new Vector3(3.5f, 0.5f, 4.5f));
         Worlds.Run(host, 1);
         Worlds.Run(host, 1, new Intent { _carry = true });
-        Assert.Equal(boxId, Player(host)._carryingBoxId);
+        Assert.Equal(boxId, Worlds.At(host, 0)._carryingBoxId);
 
-        Player(host)._position = new Vector3(cellX + 0.5f, 0f, cellZ - 0.5f);
+        Worlds.At(host, 0)._position = new Vector3(cellX + 0.5f, 0f, cellZ - 0.5f);
         Worlds.Run(host, 1, new Intent { _carry = true });
         return boxId;
     }
@@ -173,7 +165,7 @@ public class BuildingTests
         var combinedId = world._bases[0]._slots[0];
 
         // Stand south of the combined box, facing it.
-        Player(host)._position = new Vector3(8f, 0f, 6.4f);
+        Worlds.At(host, 0)._position = new Vector3(8f, 0f, 6.4f);
         Worlds.Run(host, 1);
         Worlds.Run(host, 1, new Intent { _destroy = true });
 
@@ -196,8 +188,8 @@ public class BuildingTests
 
         void Smash(BoxBuildType type)
         {
-            Player(host)._position = new Vector3(12.5f, 0f, 12.5f);
-            Player(host)._yaw = 0f;
+            Worlds.At(host, 0)._position = new Vector3(12.5f, 0f, 12.5f);
+            Worlds.At(host, 0)._yaw = 0f;
             var id = world.GetFreeId();
             world.SpawnBox(id, new Vector3(12.5f, 0.5f, 13.5f));
             world._boxes[world.GetBoxById(id, out _)]._boxBuildType = type;
@@ -241,11 +233,11 @@ public class BuildingTests
     {
         var host = new MatchHost(Worlds.Flat(), bakeAiMap: false);
         var world = host._world;
-        ref var victim = ref Player(host, 1);
+        ref var victim = ref Worlds.At(host, 1);
         victim._health = 2;
         // Base 1's player faces base 2's hellmet at arm's length and punches it.
-        Player(host)._position = victim._position - new Vector3(0f, 0f, 1f);
-        Player(host)._yaw = 0f;
+        Worlds.At(host, 0)._position = victim._position - new Vector3(0f, 0f, 1f);
+        Worlds.At(host, 0)._yaw = 0f;
 
         // Past the first weapon cooldown of the match.
         Worlds.Run(host, 16);

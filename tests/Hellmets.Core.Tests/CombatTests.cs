@@ -16,22 +16,15 @@ public class CombatTests
 {
     private static readonly Intent Fire = new() { _attack = true };
 
-    private static ref HellmetState At(MatchHost host, int baseIndex, int rosterIndex = 0)
-    {
-        var world = host._world;
-        var index = world.GetHellmetById(world._bases[baseIndex]._hellmetIds[rosterIndex], out _);
-        return ref world._hellmets[index];
-    }
-
     private static MatchHost Duel(float enemyDistance, WeaponType weapon, byte startHellmets = 1, bool friendlyFire = false)
     {
         var worldParams = Worlds.Flat(startHellmets);
         worldParams._friendlyFire = friendlyFire;
         var host = new MatchHost(worldParams, bakeAiMap: false);
-        ref var player = ref At(host, 0);
+        ref var player = ref Worlds.At(host, 0);
         player._position = new Vector3(10.5f, 0f, 10.5f);
         player._weaponType = weapon;
-        At(host, 1)._position = new Vector3(10.5f, 0f, 10.5f + enemyDistance);
+        Worlds.At(host, 1)._position = new Vector3(10.5f, 0f, 10.5f + enemyDistance);
         // Past the first cooldown of the match.
         Worlds.Run(host, 130);
         return host;
@@ -42,12 +35,12 @@ public class CombatTests
     {
         var host = Duel(1.2f, WeaponType.None);
         Worlds.Run(host, 1, Fire);
-        Assert.Equal(97, At(host, 1)._health);
-        Assert.Equal(At(host, 0)._id, host._world._meleeEvents.Single()._hellmetId);
+        Assert.Equal(97, Worlds.At(host, 1)._health);
+        Assert.Equal(Worlds.At(host, 0)._id, host._world._meleeEvents.Single()._hellmetId);
 
         var far = Duel(2f, WeaponType.None);
         Worlds.Run(far, 1, Fire);
-        Assert.Equal(100, At(far, 1)._health);
+        Assert.Equal(100, Worlds.At(far, 1)._health);
         Assert.Single(far._world._meleeEvents);
     }
 
@@ -56,8 +49,8 @@ public class CombatTests
     {
         var pistol = Duel(8f, WeaponType.Pistol);
         Worlds.Run(pistol, 1, Fire);
-        Assert.Equal(97, At(pistol, 1)._health);
-        Assert.Equal(99, At(pistol, 0)._ammo);
+        Assert.Equal(97, Worlds.At(pistol, 1)._health);
+        Assert.Equal(99, Worlds.At(pistol, 0)._ammo);
         var shot = pistol._world._hitScanEvents.Single();
         Assert.True(shot._isHit);
         Assert.Equal((byte)1, shot._ownerId);
@@ -65,27 +58,27 @@ public class CombatTests
 
         var outOfRange = Duel(12f, WeaponType.Pistol);
         Worlds.Run(outOfRange, 1, Fire);
-        Assert.Equal(100, At(outOfRange, 1)._health);
+        Assert.Equal(100, Worlds.At(outOfRange, 1)._health);
         Assert.False(outOfRange._world._hitScanEvents.Single()._isHit);
         Assert.Equal(10f, outOfRange._world._hitScanEvents.Single()._length);
 
         var rifle = Duel(12f, WeaponType.Rifle);
         Worlds.Run(rifle, 1, Fire);
-        Assert.Equal(97, At(rifle, 1)._health);
-        Assert.Equal(98, At(rifle, 0)._ammo);
+        Assert.Equal(97, Worlds.At(rifle, 1)._health);
+        Assert.Equal(98, Worlds.At(rifle, 0)._ammo);
     }
 
     [Fact]
     public void ShotgunHitsInItsConeWithFalloff()
     {
         var host = Duel(5f, WeaponType.Shotgun);
-        At(host, 1)._position += new Vector3(2f, 0f, 0f);
+        Worlds.At(host, 1)._position += new Vector3(2f, 0f, 0f);
         Worlds.Run(host, 1, Fire);
 
         // 20 damage falls off from 1 to 8.5 units: at 5.39 units it is 20 * (1 - 0.5 * 4.39 / 7.5).
-        Assert.Equal(100 - 14, At(host, 1)._health);
+        Assert.Equal(100 - 14, Worlds.At(host, 1)._health);
         Assert.Equal(6, host._world._hitScanEvents.Single()._pelletCount);
-        Assert.True(At(host, 0)._externalVelocity.Z < 0f);
+        Assert.True(Worlds.At(host, 0)._externalVelocity.Z < 0f);
     }
 
     [Theory]
@@ -99,17 +92,17 @@ public class CombatTests
 
         Worlds.Run(host, 1, Fire);
         Assert.Equal(1, world._projectileCount);
-        Assert.Equal(100 - WeaponCatalog.Get(weapon).AmmoCost, At(host, 0)._ammo);
+        Assert.Equal(100 - WeaponCatalog.Get(weapon).AmmoCost, Worlds.At(host, 0)._ammo);
 
         var pushed = false;
         for (var i = 0; i < ticks && world._projectileCount > 0; i++)
         {
             Worlds.Run(host, 1);
-            pushed |= At(host, 1)._linearVelocity.Y > 0f;
+            pushed |= Worlds.At(host, 1)._linearVelocity.Y > 0f;
         }
 
         Assert.Equal(0, world._projectileCount);
-        Assert.InRange(At(host, 1)._health, 80, 99);
+        Assert.InRange(Worlds.At(host, 1)._health, 80, 99);
         Assert.True(pushed);
     }
 
@@ -119,9 +112,9 @@ public class CombatTests
         foreach (var friendlyFire in new[] { false, true })
         {
             var host = Duel(30f, WeaponType.Pistol, startHellmets: 2, friendlyFire);
-            At(host, 0, 1)._position = new Vector3(10.5f, 0f, 14.5f);
+            Worlds.At(host, 0, 1)._position = new Vector3(10.5f, 0f, 14.5f);
             Worlds.Run(host, 1, Fire);
-            Assert.Equal(friendlyFire ? 97 : 100, At(host, 0, 1)._health);
+            Assert.Equal(friendlyFire ? 97 : 100, Worlds.At(host, 0, 1)._health);
         }
     }
 
@@ -130,8 +123,8 @@ public class CombatTests
     {
         var host = Duel(5f, WeaponType.Pistol);
         var world = host._world;
-        At(host, 1)._health = 3;
-        At(host, 1)._weaponType = WeaponType.Rifle;
+        Worlds.At(host, 1)._health = 3;
+        Worlds.At(host, 1)._weaponType = WeaponType.Rifle;
 
         Worlds.Run(host, 1, Fire);
 
@@ -151,14 +144,14 @@ public class CombatTests
         var host = Duel(5f, WeaponType.Pistol);
         Worlds.Run(host, 1, Fire);
         Worlds.Run(host, 11, Fire);
-        Assert.Equal(97, At(host, 1)._health);
-        Assert.Equal(99, At(host, 0)._ammo);
+        Assert.Equal(97, Worlds.At(host, 1)._health);
+        Assert.Equal(99, Worlds.At(host, 0)._ammo);
         Worlds.Run(host, 1, Fire);
-        Assert.Equal(94, At(host, 1)._health);
+        Assert.Equal(94, Worlds.At(host, 1)._health);
 
-        At(host, 0)._ammo = 0;
+        Worlds.At(host, 0)._ammo = 0;
         Worlds.Run(host, 20, Fire);
-        Assert.Equal(94, At(host, 1)._health);
+        Assert.Equal(94, Worlds.At(host, 1)._health);
         Assert.Empty(host._world._hitScanEvents);
     }
 
@@ -171,12 +164,12 @@ public class CombatTests
         world.SpawnBox(boxId, new Vector3(10.5f, 0.5f, 11.5f));
         Worlds.Run(host, 1);
         Worlds.Run(host, 1, new Intent { _carry = true });
-        Assert.Equal(boxId, At(host, 0)._carryingBoxId);
+        Assert.Equal(boxId, Worlds.At(host, 0)._carryingBoxId);
 
         Worlds.Run(host, 1, Fire);
 
         world.GetBoxById(boxId, out var thrown);
-        Assert.Equal(0, At(host, 0)._carryingBoxId);
+        Assert.Equal(0, Worlds.At(host, 0)._carryingBoxId);
         Assert.Equal(3f, thrown._linearVelocity.Y, 3);
         Assert.Equal(2f, thrown._linearVelocity.Z, 3);
     }
@@ -200,12 +193,12 @@ public class CombatTests
         var host = new MatchHost(worldParams, bakeAiMap: false);
         var world = host._world;
         // Its own base's hellmet next to it draws no fire.
-        At(host, 0)._position = new Vector3(16f, 0f, 19f);
-        At(host, 1)._position = new Vector3(16f, 0f, 24f);
+        Worlds.At(host, 0)._position = new Vector3(16f, 0f, 19f);
+        Worlds.At(host, 1)._position = new Vector3(16f, 0f, 24f);
         Worlds.Run(host, 2);
         Assert.Equal(0, world._projectileCount);
 
-        At(host, 1)._position = new Vector3(20f, 0f, 20f);
+        Worlds.At(host, 1)._position = new Vector3(20f, 0f, 20f);
         Worlds.Run(host, 1);
         Assert.Equal(ProjectileType.Rocket, world._projectiles[0]._projectileType);
         Assert.True(world._projectiles[0]._fromTower);
@@ -215,13 +208,13 @@ public class CombatTests
         while (world._tick < firedAt + 127)
         {
             Worlds.Run(host, 1);
-            damaged |= At(host, 1)._health < 100;
+            damaged |= Worlds.At(host, 1)._health < 100;
             Assert.True(world._projectileCount <= 1);
         }
 
         Assert.True(damaged);
         // Back in range after the blast's knockback.
-        At(host, 1)._position = new Vector3(20f, 0f, 20f);
+        Worlds.At(host, 1)._position = new Vector3(20f, 0f, 20f);
         Worlds.Run(host, 1);
         Assert.Equal(1, world._projectileCount);
     }
@@ -235,20 +228,20 @@ public class CombatTests
         world.SpawnVehicle(tankId, new Vector3(10.5f, 0f, 12f), VehicleType.Tank);
         Worlds.Run(host, 97);
         Worlds.Run(host, 1, new Intent { _action = true });
-        Assert.Equal(tankId, At(host, 0)._vehicleId);
+        Assert.Equal(tankId, Worlds.At(host, 0)._vehicleId);
 
         Worlds.Run(host, 1, Fire);
 
-        Assert.Equal(97, At(host, 1)._health);
+        Assert.Equal(97, Worlds.At(host, 1)._health);
         var shot = world._hitScanEvents.Single();
         Assert.Equal(tankId, shot._sourceVehicleId);
         Assert.True(shot._isHit);
 
         // From inside its own hull the gun passes through it to the enemy's tank behind.
-        At(host, 1)._position = new Vector3(20f, 0f, 20f);
+        Worlds.At(host, 1)._position = new Vector3(20f, 0f, 20f);
         var enemyTank = world.GetFreeId();
         world.SpawnVehicle(enemyTank, new Vector3(10.5f, 0f, 20f), VehicleType.Tank);
-        HitscanBehaviour.Resolve(world, At(host, 0)._id, tankId, new Vector3(10.5f, 1f, 12f), Vector3.UnitZ, 10f, 3, 1);
+        HitscanBehaviour.Resolve(world, Worlds.At(host, 0)._id, tankId, new Vector3(10.5f, 1f, 12f), Vector3.UnitZ, 10f, 3, 1);
         world.GetVehicleById(tankId, out var own);
         world.GetVehicleById(enemyTank, out var enemy);
         Assert.Equal((300, 297), (own._health, enemy._health));

@@ -15,20 +15,6 @@ public class MotionTests
 {
     private static readonly Intent Walk = new() { _move = new Vector2(1f, 0f) };
 
-    private static HellmetState Hellmet(MatchHost host, int baseIndex = 0, int rosterIndex = 0)
-    {
-        var world = host._world;
-        world.GetHellmetById(world._bases[baseIndex]._hellmetIds[rosterIndex], out var hellmet);
-        return hellmet;
-    }
-
-    private static ref HellmetState HellmetRef(MatchHost host, int baseIndex = 0, int rosterIndex = 0)
-    {
-        var world = host._world;
-        var index = world.GetHellmetById(world._bases[baseIndex]._hellmetIds[rosterIndex], out _);
-        return ref world._hellmets[index];
-    }
-
     [Fact]
     public void MatchIsBuiltFromWorldParams()
     {
@@ -75,14 +61,14 @@ public class MotionTests
     public void HellmetWalksLooksAndJumps()
     {
         var host = new MatchHost(Worlds.Flat(), bakeAiMap: false);
-        var start = Hellmet(host)._position;
+        var start = Worlds.At(host, 0)._position;
 
         Worlds.Run(host, 1, Walk with { _look = new Vector2(1f, 0f) });
-        Assert.Equal(1.875f, Hellmet(host)._linearVelocity.X, 3);
-        Assert.Equal(MathF.PI / 2f, Hellmet(host)._yaw, 4);
+        Assert.Equal(1.875f, Worlds.At(host, 0)._linearVelocity.X, 3);
+        Assert.Equal(MathF.PI / 2f, Worlds.At(host, 0)._yaw, 4);
 
         Worlds.Run(host, 20, Walk);
-        var walking = Hellmet(host);
+        var walking = Worlds.At(host, 0);
         Assert.Equal(8.5f, walking._linearVelocity.X, 3);
         Assert.True(walking._position.X > start.X + 2f);
         Assert.Equal(start.Z, walking._position.Z, 3);
@@ -90,17 +76,17 @@ public class MotionTests
 
         var peak = 0f;
         Worlds.Run(host, 1, new Intent { _jump = true });
-        Assert.Equal(12f - 25f / 64f, Hellmet(host)._linearVelocity.Y, 3);
+        Assert.Equal(12f - 25f / 64f, Worlds.At(host, 0)._linearVelocity.Y, 3);
         for (var i = 0; i < 40; i++)
         {
             Worlds.Run(host, 1, new Intent { _jump = true });
-            peak = MathF.Max(peak, Hellmet(host)._position.Y);
+            peak = MathF.Max(peak, Worlds.At(host, 0)._position.Y);
         }
 
         Assert.InRange(peak, 2.6f, 3f);
         Worlds.Run(host, 40);
-        Assert.Equal(0f, Hellmet(host)._position.Y, 3);
-        Assert.True(Hellmet(host)._isGrounded);
+        Assert.Equal(0f, Worlds.At(host, 0)._position.Y, 3);
+        Assert.True(Worlds.At(host, 0)._isGrounded);
     }
 
     [Fact]
@@ -111,11 +97,11 @@ public class MotionTests
 
         // Hellmet 2 of base 1 stands 3 units to +X of hellmet 1: walking into it stops short.
         Worlds.Run(host, 64, Walk);
-        var gap = Hellmet(host, rosterIndex: 1)._position - Hellmet(host)._position;
+        var gap = Worlds.At(host, 0, 1)._position - Worlds.At(host, 0)._position;
         Assert.InRange(new Vector2(gap.X, gap.Z).Length(), 0.9f, 1.2f);
 
         // A box in the path of base 2's hellmet.
-        HellmetRef(host, 1)._position = new Vector3(20.5f, 0f, 20.5f);
+        Worlds.At(host, 1)._position = new Vector3(20.5f, 0f, 20.5f);
         world.SpawnBox(world.GetFreeId(), new Vector3(22.5f, 0.5f, 20.5f));
         for (var i = 0; i < 64; i++)
         {
@@ -123,12 +109,12 @@ public class MotionTests
             host.Tick();
         }
 
-        Assert.InRange(Hellmet(host, 1)._position.X, 21.4f, 21.6f);
+        Assert.InRange(Worlds.At(host, 1)._position.X, 21.4f, 21.6f);
 
         // The map border, one unit in from the edge.
-        HellmetRef(host)._position = new Vector3(28f, 0f, 4f);
+        Worlds.At(host, 0)._position = new Vector3(28f, 0f, 4f);
         Worlds.Run(host, 64, Walk);
-        Assert.InRange(Hellmet(host)._position.X, 30.9f, 31f);
+        Assert.InRange(Worlds.At(host, 0)._position.X, 30.9f, 31f);
     }
 
     [Fact]
@@ -141,11 +127,11 @@ public class MotionTests
             worldParams._heightMap[x, z] = (byte)Math.Min(255, (x - 15) * 12);
 
         var host = new MatchHost(worldParams, bakeAiMap: false);
-        HellmetRef(host)._position = new Vector3(18.5f, host._world.GetMapHeight(18.5f, 4.5f), 4.5f);
+        Worlds.At(host, 0)._position = new Vector3(18.5f, host._world.GetMapHeight(18.5f, 4.5f), 4.5f);
 
         Worlds.Run(host, 32);
 
-        var hellmet = Hellmet(host);
+        var hellmet = Worlds.At(host, 0);
         Assert.True(hellmet._position.X < 17.5f, hellmet._position.ToString());
         Assert.True(hellmet._externalVelocity.X < 0f || hellmet._position.X < 16.5f);
     }
@@ -188,17 +174,17 @@ public class MotionTests
         Worlds.Run(host, 2);
 
         Worlds.Run(host, 1, new Intent { _carry = true });
-        Assert.Equal(boxId, Hellmet(host)._carryingBoxId);
+        Assert.Equal(boxId, Worlds.At(host, 0)._carryingBoxId);
         world.GetBoxById(boxId, out var carried);
-        Assert.Equal(Hellmet(host)._id, carried._hellmetId);
+        Assert.Equal(Worlds.At(host, 0)._id, carried._hellmetId);
 
         // Walk to +X, facing +X, then drop: the box lands on the cell one ahead.
         Worlds.Run(host, 16, Walk with { _look = new Vector2(1f, 0f) });
         Worlds.Run(host, 30);
-        var hellmet = Hellmet(host);
+        var hellmet = Worlds.At(host, 0);
         Worlds.Run(host, 1, new Intent { _carry = true });
         world.GetBoxById(boxId, out var dropped);
-        Assert.Equal(0, Hellmet(host)._carryingBoxId);
+        Assert.Equal(0, Worlds.At(host, 0)._carryingBoxId);
         Assert.Equal(0, dropped._hellmetId);
         Assert.Equal(MathF.Floor(hellmet._position.X + 1f) + 0.5f, dropped._position.X);
         Assert.Equal(MathF.Floor(hellmet._position.Z) + 0.5f, dropped._position.Z);
@@ -206,7 +192,7 @@ public class MotionTests
 
         // Pick it up again and drop it mid-jump: it is thrown forward and up.
         Worlds.Run(host, 1, new Intent { _carry = true });
-        Assert.Equal(boxId, Hellmet(host)._carryingBoxId);
+        Assert.Equal(boxId, Worlds.At(host, 0)._carryingBoxId);
         Worlds.Run(host, 3, new Intent { _jump = true });
         Worlds.Run(host, 1, new Intent { _jump = true, _carry = true });
         world.GetBoxById(boxId, out var thrown);
@@ -251,16 +237,16 @@ public class MotionTests
 
         // The 96-tick enter delay.
         Worlds.Run(host, 1, new Intent { _action = true });
-        Assert.Equal(0, Hellmet(host)._vehicleId);
+        Assert.Equal(0, Worlds.At(host, 0)._vehicleId);
         Worlds.Run(host, 96);
         Worlds.Run(host, 1, new Intent { _action = true });
-        Assert.Equal(vehicleId, Hellmet(host)._vehicleId);
+        Assert.Equal(vehicleId, Worlds.At(host, 0)._vehicleId);
 
         Worlds.Run(host, 32, new Intent { _move = new Vector2(0f, 1f) });
         world.GetVehicleById(vehicleId, out var driven);
         Assert.Equal(8.5f + 32 * 8f / 64f, driven._position.Z, 2);
         // The seat follows the chassis one tick late: hellmets are simulated before vehicles.
-        Assert.Equal(driven._position.Z - 8f / 64f, Hellmet(host)._position.Z, 3);
+        Assert.Equal(driven._position.Z - 8f / 64f, Worlds.At(host, 0)._position.Z, 3);
 
         Worlds.Run(host, 32, new Intent { _move = new Vector2(1f, 0f) });
         world.GetVehicleById(vehicleId, out var steered);
@@ -268,7 +254,7 @@ public class MotionTests
 
         Worlds.Run(host, 1, new Intent { _action = true });
         world.GetVehicleById(vehicleId, out var left);
-        Assert.Equal(0, Hellmet(host)._vehicleId);
+        Assert.Equal(0, Worlds.At(host, 0)._vehicleId);
         Assert.Equal(0, left._hellmetId);
     }
 
@@ -281,8 +267,8 @@ public class MotionTests
         world.SpawnVehicle(vehicleId, new Vector3(12.5f, 0f, 8.5f), VehicleType.Tank);
         var boxId = world.GetFreeId();
         world.SpawnBox(boxId, new Vector3(12.5f, 0.5f, 12.5f));
-        HellmetRef(host)._position = new Vector3(12.5f, 0f, 6.5f);
-        HellmetRef(host, 1)._position = new Vector3(12.5f, 0f, 17f);
+        Worlds.At(host, 0)._position = new Vector3(12.5f, 0f, 6.5f);
+        Worlds.At(host, 1)._position = new Vector3(12.5f, 0f, 17f);
         Worlds.Run(host, 97);
         Worlds.Run(host, 1, new Intent { _action = true });
 
@@ -293,7 +279,7 @@ public class MotionTests
         Assert.Equal(boxId, vehicle._towedBoxId0);
         world.GetBoxById(boxId, out var towed);
         Assert.Equal(vehicle._position.Z - 2.3f, towed._position.Z, 3);
-        Assert.True(Hellmet(host, 1)._isCrushed);
+        Assert.True(Worlds.At(host, 1)._isCrushed);
     }
 
     [Fact]
@@ -301,7 +287,7 @@ public class MotionTests
     {
         var host = new MatchHost(Worlds.Flat(), bakeAiMap: false);
         var world = host._world;
-        ref var hellmet = ref HellmetRef(host);
+        ref var hellmet = ref Worlds.At(host, 0);
         hellmet._health = 50;
         hellmet._ammo = 10;
         var at = hellmet._position + new Vector3(0f, 0.5f, 0f);
@@ -315,15 +301,15 @@ public class MotionTests
         }
 
         Drop(ItemType.Ammo);
-        Assert.Equal(30, Hellmet(host)._ammo);
+        Assert.Equal(30, Worlds.At(host, 0)._ammo);
         Drop(ItemType.SimpleHealth);
-        Assert.Equal(70, Hellmet(host)._health);
+        Assert.Equal(70, Worlds.At(host, 0)._health);
         Drop(ItemType.BigHeart);
-        Assert.Equal(100, Hellmet(host)._health);
+        Assert.Equal(100, Worlds.At(host, 0)._health);
         Drop(ItemType.Bazooka);
-        Assert.Equal(WeaponType.Bazooka, Hellmet(host)._weaponType);
+        Assert.Equal(WeaponType.Bazooka, Worlds.At(host, 0)._weaponType);
         var pistol = Drop(ItemType.Pistol);
-        Assert.Equal(WeaponType.Bazooka, Hellmet(host)._weaponType);
+        Assert.Equal(WeaponType.Bazooka, Worlds.At(host, 0)._weaponType);
         Assert.NotEqual(-1, world.GetItemById(pistol, out _));
         Assert.Equal(1, world._itemCount);
     }
@@ -332,14 +318,14 @@ public class MotionTests
     public void SwitchHellmetHandsControlToTheNextOne()
     {
         var host = new MatchHost(Worlds.Flat(startHellmets: 2), bakeAiMap: false);
-        var first = Hellmet(host)._position;
-        var second = Hellmet(host, rosterIndex: 1)._position;
+        var first = Worlds.At(host, 0)._position;
+        var second = Worlds.At(host, 0, 1)._position;
 
         Worlds.Run(host, 1, new Intent { _switchHellmet = true });
         Assert.Equal(1, host._world._bases[0]._activeHellmetIndex);
 
         Worlds.Run(host, 16, new Intent { _move = new Vector2(0f, -1f) });
-        Assert.Equal(first, Hellmet(host)._position);
-        Assert.True(Hellmet(host, rosterIndex: 1)._position.Z < second.Z - 1f);
+        Assert.Equal(first, Worlds.At(host, 0)._position);
+        Assert.True(Worlds.At(host, 0, 1)._position.Z < second.Z - 1f);
     }
 }

@@ -1,4 +1,5 @@
 using System.Numerics;
+using Hellmets.Core.ECS.Entities;
 using Hellmets.Core.ECS.MathTypes;
 using Hellmets.Core.ECS.Types;
 using Hellmets.Core.Networking.Types.Lobby;
@@ -35,6 +36,17 @@ internal static class Worlds
             _maxVehicles = 4,
             _maxProjectiles = 16
         };
+    }
+
+    /// <summary>
+    /// A hellmet of a base by its place in the base's roster; roster place 0 is the active one
+    /// until a switch.
+    /// </summary>
+    public static ref HellmetState At(MatchHost host, int baseIndex, int rosterIndex = 0)
+    {
+        var world = host._world;
+        var index = world.GetHellmetById(world._bases[baseIndex]._hellmetIds[rosterIndex], out _);
+        return ref world._hellmets[index];
     }
 
     /// <summary>
