@@ -95,8 +95,9 @@ public static class Physics
 
     /// <summary>
     /// Swept circle from p0 to p1 against a box (XZ), as a point against the box grown by the
-    /// radius. hitNormal is the face crossed first; a move that starts inside crosses no face, so
-    /// it gets t 0 and a zero normal and is left to the push-out.
+    /// radius with rounded corners. hitNormal points out of the face (or corner) crossed first; a
+    /// body that only touches it, or moves along or away from it, is not hit. A move that starts
+    /// inside crosses no face, so it gets t 0 and a zero normal and is left to the push-out.
     /// </summary>
     public static bool CapsuleVsAABB(Vector3 p0, Vector3 p1, float radius, Vector3 boxCenter, Vector3 boxHalfExtents,
         out float t, out Vector3 hitNormal)
@@ -104,27 +105,36 @@ public static class Physics
         t = 0f;
         hitNormal = Vector3.Zero;
         var move = p1 - p0;
+        var min = boxCenter - boxHalfExtents;
+        var max = boxCenter + boxHalfExtents;
         float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
         var enterAxis = -1;
 
-        if (!ClipSlab(p0.X, move.X, boxCenter.X - boxHalfExtents.X - radius, boxCenter.X + boxHalfExtents.X + radius,
-                0, ref enter, ref exit, ref enterAxis) ||
-            !ClipSlab(p0.Z, move.Z, boxCenter.Z - boxHalfExtents.Z - radius, boxCenter.Z + boxHalfExtents.Z + radius,
-                2, ref enter, ref exit, ref enterAxis))
+        var fromBox = new Vector2(p0.X - Math.Clamp(p0.X, min.X, max.X), p0.Z - Math.Clamp(p0.Z, min.Z, max.Z));
+        if (fromBox.LengthSquared() < radius * radius)
+            return true;
+
+        if (!ClipSlab(p0.X, move.X, min.X - radius, max.X + radius, 0, ref enter, ref exit, ref enterAxis) ||
+            !ClipSlab(p0.Z, move.Z, min.Z - radius, max.Z + radius, 2, ref enter, ref exit, ref enterAxis))
             return false;
 
         if (exit < 0f || enter > 1f)
             return false;
 
-        if (enter <= 0f)
-            return true;
+        // Where the square grown box is met beyond the box on both axes, the rounded one may be met
+        // later or missed: the body meets the corner itself.
+        t = MathF.Max(enter, 0f);
+        var contact = p0 + move * t;
+        var nearest = new Vector3(Math.Clamp(contact.X, min.X, max.X), 0f, Math.Clamp(contact.Z, min.Z, max.Z));
+        if (nearest.X != contact.X && nearest.Z != contact.Z)
+        {
+            if (!CapsuleVsCapsule(p0, p1, radius, nearest, 0f, out t))
+                return false;
+            contact = p0 + move * t;
+        }
 
-        t = enter;
-        if (enterAxis == 0)
-            hitNormal = new Vector3(move.X > 0f ? -1f : 1f, 0f, 0f);
-        else
-            hitNormal = new Vector3(0f, 0f, move.Z > 0f ? -1f : 1f);
-        return true;
+        hitNormal = Vector3.Normalize(new Vector3(contact.X - nearest.X, 0f, contact.Z - nearest.Z));
+        return Vector3.Dot(move, hitNormal) < 0f;
     }
 
     public static bool ResolveCapsuleAABB_PushOut(ref Vector3 position, float radius, Vector3 boxCenter, float boxHalfSize,

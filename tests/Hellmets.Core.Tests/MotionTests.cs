@@ -115,6 +115,17 @@ public class MotionTests
         Worlds.At(host, 0)._position = new Vector3(28f, 0f, 4f);
         Worlds.Run(host, 64, Walk);
         Assert.InRange(Worlds.At(host, 0)._position.X, 30.9f, 31f);
+
+        // Walking west along two adjacent boxes at contact distance passes the row's corner and
+        // the seam between them.
+        host = new MatchHost(Worlds.Flat(), bakeAiMap: false);
+        world = host._world;
+        world.SpawnBox(world.GetFreeId(), new Vector3(10.5f, 0.5f, 12.5f));
+        world.SpawnBox(world.GetFreeId(), new Vector3(11.5f, 0.5f, 12.5f));
+        Worlds.At(host, 0)._position = new Vector3(14f, 0f, 13.5f);
+        Worlds.Run(host, 48, new Intent { _move = -Vector2.UnitX, _look = -Vector2.UnitX });
+        Assert.True(Worlds.At(host, 0)._position.X < 9f, Worlds.At(host, 0)._position.ToString());
+        Assert.Equal(-8.5f, Worlds.At(host, 0)._linearVelocity.X, 3);
     }
 
     [Fact]

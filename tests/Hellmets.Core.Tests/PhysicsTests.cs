@@ -73,6 +73,16 @@ public class PhysicsTests
         Assert.Equal(Vector3.Zero, normal);
         Assert.False(Physics.CapsuleVsAABB(new Vector3(-2f, 0f, 0f), new Vector3(-3f, 0f, 0f), 0.5f, Vector3.Zero,
             new Vector3(0.5f), out _, out _));
+
+        // Moving along a face at contact distance is no hit; passing near a corner meets its
+        // rounded edge, later than the square grown box would and at a slant.
+        Assert.False(Physics.CapsuleVsAABB(new Vector3(2f, 0f, 1f), new Vector3(-2f, 0f, 1f), 0.5f, Vector3.Zero,
+            new Vector3(0.5f), out _, out _));
+        Assert.True(Physics.CapsuleVsAABB(new Vector3(2f, 0f, 0.8f), new Vector3(0f, 0f, 0.8f), 0.5f, Vector3.Zero,
+            new Vector3(0.5f), out t, out normal));
+        Assert.Equal(0.55f, t, 4);
+        Assert.Equal(0.8f, normal.X, 4);
+        Assert.Equal(0.6f, normal.Z, 4);
     }
 
     [Fact]
