@@ -1,9 +1,9 @@
 // MatchHost is a stand-in for the game's server, which is not part of this library and is not
 // rebuilt here. It plays only the host's part of a match: it owns the World and the Simulation,
 // advances the tick, clears the per-tick events, feeds each human base's Intent to Decide, runs
-// BuildSensors, System and Simulate, and then applies the spawn and despawn events the systems
-// queued, since nothing in the library consumes them. The example and the tests drive every job
-// through it, as the server would.
+// BuildSensors, System and Simulate, and then applies (and clears) the spawn and despawn events
+// queued since the last tick, since nothing in the library consumes them. The example and the
+// tests drive every job through it, as the server would.
 using System;
 using Hellmets.Core.ECS;
 using Hellmets.Core.ECS.Entities;
@@ -67,8 +67,12 @@ public class MatchHost
         _simulation.System(world);
         _simulation.Simulate(world);
 
+        // Cleared once applied rather than at the start of the next tick, so the despawns that
+        // AbandonBase and DamageHouse queue between ticks are applied too.
         ApplySpawnEvents(world);
         ApplyDespawnEvents(world);
+        world._spawnEvents.Clear();
+        world._despawnEvents.Clear();
     }
 
     private static void ClearEvents(World world)
@@ -80,8 +84,6 @@ public class MatchHost
         world._attackEvents.Clear();
         world._actionEvents.Clear();
         world._switchTaskEvents.Clear();
-        world._spawnEvents.Clear();
-        world._despawnEvents.Clear();
         world._hitScanEvents.Clear();
         world._meleeEvents.Clear();
         world._lostEvents.Clear();

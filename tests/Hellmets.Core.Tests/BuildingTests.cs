@@ -285,18 +285,20 @@ public class BuildingTests
         var world = host._world;
         var placed = CarryOnto(host, 8, 8);
 
-        Assert.False(world.DamageHouse(1, 200));
-        Assert.Equal(300, world._bases[0]._baseHealth);
-        Assert.True(world.DamageHouse(1, 300));
-        Assert.True(world._bases[0]._constructionSurfaceDestroyed);
-        Assert.Equal(BoxBuildType.Free, world._bases[0]._boxOrderType);
-        Worlds.Run(host, 0);
-        Assert.Contains(world._despawnEvents, e => e.EntityId == placed);
-        Assert.False(world.IsInsideBase(8.5f, 8.5f, out _, out _));
-
-        world.AbandonBase(2);
-        Assert.Equal(0, world._bases[1]._baseHealth);
+        Assert.False(world.DamageHouse(2, 200));
+        Assert.Equal(300, world._bases[1]._baseHealth);
+        Assert.True(world.DamageHouse(2, 300));
         Assert.True(world._bases[1]._constructionSurfaceDestroyed);
         Assert.False(world.DamageHouse(2, 10));
+
+        // The game's server abandons a base between ticks: the next tick despawns the boxes on
+        // its surface.
+        world.AbandonBase(1);
+        Assert.Equal(0, world._bases[0]._baseHealth);
+        Assert.True(world._bases[0]._constructionSurfaceDestroyed);
+        Assert.Equal(BoxBuildType.Free, world._bases[0]._boxOrderType);
+        Worlds.Run(host, 1);
+        Assert.Equal(-1, world.GetBoxById(placed, out _));
+        Assert.False(world.IsInsideBase(8.5f, 8.5f, out _, out _));
     }
 }
