@@ -10,8 +10,8 @@ using Hellmets.Core.Networking.Types.Types.SnapshotTemplates;
 namespace Hellmets.Core.ECS.Types;
 
 /// <summary>
-/// One ray: the nearest damageable hellmet on foot or vehicle it reaches within Range takes the
-/// damage. Terrain only shortens the drawn beam, as for the shotgun.
+/// One ray: the nearest damageable hellmet on foot, vehicle, enemy tower or house it reaches within
+/// Range takes the damage. Terrain only shortens the drawn beam, as for the shotgun.
 /// </summary>
 public sealed class HitscanBehaviour : WeaponBehaviour
 {
@@ -25,6 +25,12 @@ public sealed class HitscanBehaviour : WeaponBehaviour
     /// all, as projectiles hit it.
     /// </summary>
     private const float HellmetRadius = 0.5f;
+
+    /// <summary>
+    /// A tower blocks up to 3 above its base with radius 1.5, as CheckColliders treats it.
+    /// </summary>
+    private const float TowerHeight = 3f;
+    private const float TowerRadius = 1.5f;
 
     public HitscanBehaviour(byte damage, float range, float falloffStart, float falloffEnd)
     {
@@ -110,12 +116,51 @@ public sealed class HitscanBehaviour : WeaponBehaviour
             hellmetTarget = 0;
         }
 
-        bool hit = hellmetTarget != 0 || vehicleTarget != 0;
+        // Structures take the same rules as blasts: towers on the owner's side are never hit, and
+        // a house only where CanDamage allows. Indexes, -1 for none.
+        int towerTarget = -1;
+        int houseTarget = -1;
+
+        for (int i = 0; i < world._towerCount; i++)
+        {
+            Vector3 tower = world._towers[i]._position;
+            if (world.AreAllied(ownerId, world._towers[i]._ownerId) ||
+                !Physics.RayCapsule(origin, direction, tower, tower + Vector3.UnitY * TowerHeight, TowerRadius, nearest,
+                    out float distance))
+                continue;
+            // The capsule's rounded ends reach past the tower's foot and top.
+            float height = origin.Y + direction.Y * distance - tower.Y;
+            if (height < 0f || height > TowerHeight)
+                continue;
+
+            nearest = distance;
+            towerTarget = i;
+            hellmetTarget = vehicleTarget = 0;
+        }
+
+        for (int i = 0; i < world._baseCount; i++)
+        {
+            if (!world.TryGetHouseBounds(i, out Vector3 min, out Vector3 max) ||
+                !world.CanDamage(ownerId, world._bases[i]._id) ||
+                !Physics.RayAABB(origin, direction, min, max, nearest, out float distance))
+                continue;
+
+            nearest = distance;
+            houseTarget = i;
+            towerTarget = -1;
+            hellmetTarget = vehicleTarget = 0;
+        }
+
+        bool hit = hellmetTarget != 0 || vehicleTarget != 0 || towerTarget != -1 || houseTarget != -1;
         int dealt = ApplyFalloff(damage, falloffStart, falloffEnd, nearest);
         if (hellmetTarget != 0)
             DamageHellmet(world, shooterHellmetId, hellmetTarget, dealt, ownerId);
         else if (vehicleTarget != 0)
             DamageVehicle(world, vehicleTarget, dealt);
+        else if (towerTarget != -1)
+            DamageTower(world, towerTarget, dealt);
+        else if (houseTarget != -1)
+            world.DamageHouse(world._bases[houseTarget]._id, dealt);
 
         float drawLength = hit ? nearest : range;
         bool surfaceHit = ShotgunBehaviour.TryFindTerrainHit(world, origin, direction, drawLength, out float terrainDistance);
@@ -148,6 +193,14 @@ public sealed class HitscanBehaviour : WeaponBehaviour
         target._health -= (byte)damage;
         world._hellmets[index] = target;
         world.RaiseCombatAlarm(target._baseId, ownerId);
+    }
+
+    private static void DamageTower(World world, int index, int damage)
+    {
+        ref TowerState tower = ref world._towers[index];
+        tower._health -= (short)damage;
+        if (tower._health <= 0)
+            world._despawnEvents.Add(new TowerDespawnEvent(tower._id));
     }
 
     private static void DamageVehicle(World world, byte vehicleId, int damage)

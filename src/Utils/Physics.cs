@@ -276,16 +276,26 @@ public static class Physics
     public static bool RayVehicle(Vector3 origin, Vector3 direction, Vector3 vehiclePosition, float vehicleRotationBottomDeg,
         float maxDistance, out float hitDistance)
     {
-        hitDistance = 0f;
         var offset = origin - vehiclePosition;
         ToVehicleSpace(offset, vehicleRotationBottomDeg, out var side, out var ahead);
         ToVehicleSpace(direction, vehicleRotationBottomDeg, out var sideStep, out var aheadStep);
+        return RayAABB(new Vector3(side, offset.Y, ahead), new Vector3(sideStep, direction.Y, aheadStep),
+            new Vector3(-VehicleHalfWidth, 0f, -VehicleHalfLength),
+            new Vector3(VehicleHalfWidth, VehicleHeight, VehicleHalfLength), maxDistance, out hitDistance);
+    }
 
+    /// <summary>
+    /// Distance along a unit direction to a box (3D); 0 when the origin is inside it.
+    /// </summary>
+    public static bool RayAABB(Vector3 origin, Vector3 direction, Vector3 min, Vector3 max, float maxDistance,
+        out float hitDistance)
+    {
+        hitDistance = 0f;
         float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
         var enterAxis = -1;
-        if (!ClipSlab(side, sideStep, -VehicleHalfWidth, VehicleHalfWidth, 0, ref enter, ref exit, ref enterAxis) ||
-            !ClipSlab(offset.Y, direction.Y, 0f, VehicleHeight, 1, ref enter, ref exit, ref enterAxis) ||
-            !ClipSlab(ahead, aheadStep, -VehicleHalfLength, VehicleHalfLength, 2, ref enter, ref exit, ref enterAxis))
+        if (!ClipSlab(origin.X, direction.X, min.X, max.X, 0, ref enter, ref exit, ref enterAxis) ||
+            !ClipSlab(origin.Y, direction.Y, min.Y, max.Y, 1, ref enter, ref exit, ref enterAxis) ||
+            !ClipSlab(origin.Z, direction.Z, min.Z, max.Z, 2, ref enter, ref exit, ref enterAxis))
             return false;
 
         if (exit < 0f)

@@ -16,10 +16,18 @@ public class CombatTests
 {
     private static readonly Intent Fire = new() { _attack = true };
 
-    private static MatchHost Duel(float enemyDistance, WeaponType weapon, byte startHellmets = 1, bool friendlyFire = false)
+    private static MatchHost Duel(float enemyDistance, WeaponType weapon, byte startHellmets = 1, bool friendlyFire = false,
+        bool towers = false)
     {
         var worldParams = Worlds.Flat(startHellmets);
         worldParams._friendlyFire = friendlyFire;
+        if (towers)
+        {
+            // Base 1's tower at (4, 4) and base 2's at (20, 4), out of reach of the duel.
+            worldParams._towerPositions = [new ShortVector2(4, 4), new ShortVector2(20, 4)];
+            worldParams._towerOwners = [1, 2];
+        }
+
         var host = new MatchHost(worldParams, bakeAiMap: false);
         ref var player = ref Worlds.At(host, 0);
         player._position = new Vector3(10.5f, 0f, 10.5f);
@@ -222,7 +230,7 @@ public class CombatTests
     [Fact]
     public void TankGunHitsAnEnemyAheadButNeverItsOwnVehicle()
     {
-        var host = Duel(6f, WeaponType.None);
+        var host = Duel(6f, WeaponType.None, towers: true);
         var world = host._world;
         var tankId = world.GetFreeId();
         world.SpawnVehicle(tankId, new Vector3(10.5f, 0f, 12f), VehicleType.Tank);
@@ -245,5 +253,19 @@ public class CombatTests
         world.GetVehicleById(tankId, out var own);
         world.GetVehicleById(enemyTank, out var enemy);
         Assert.Equal((300, 297), (own._health, enemy._health));
+
+        // An enemy tower or house on the ray takes the shot and ends the beam; its own side's never.
+        var shooter = Worlds.At(host, 0)._id;
+        HitscanBehaviour.Resolve(world, shooter, tankId, new Vector3(14f, 1f, 4f), Vector3.UnitX, 10f, 3, 1);
+        Assert.Equal(4.5f, world._hitScanEvents.Last()._length, 4);
+        HitscanBehaviour.Resolve(world, shooter, tankId, new Vector3(8f, 1f, 4f), -Vector3.UnitX, 10f, 3, 1);
+        Assert.Equal(147, world._towers[1]._health);
+        Assert.Equal(150, world._towers[0]._health);
+
+        HitscanBehaviour.Resolve(world, shooter, tankId, new Vector3(22f, 1f, 16f), Vector3.UnitX, 10f, 3, 1);
+        Assert.Equal(4f, world._hitScanEvents.Last()._length, 4);
+        HitscanBehaviour.Resolve(world, shooter, tankId, new Vector3(8f, 1f, 16f), -Vector3.UnitX, 10f, 3, 1);
+        Assert.Equal(497, world._bases[1]._baseHealth);
+        Assert.Equal(500, world._bases[0]._baseHealth);
     }
 }
