@@ -44,8 +44,9 @@ public static class HellmetStateMachine
     /// member sees within SquadAggroRadius, or an enemy structure within StructureAggroRadius) or
     /// while the combat or alarm timer runs, as long as the weapon can still fire; None otherwise.
     /// Out of combat, a hellmet without a task takes the first that applies: fetch ammo or health
-    /// from a free box when low, cash in its bot base's finished build (the leader), fetch a box for
-    /// an open slot of the base's order, enter a free vehicle nearby, top its ammo up.
+    /// from a free box when low, cash in its bot base's finished build (any bot of the base on
+    /// foot, since a driver never gets here), fetch a box for an open slot of the base's order,
+    /// enter a free vehicle nearby, top its ammo up.
     /// </summary>
     public static void DecideTask(World world, BaseState playerBase, ref HellmetState hellmet, bool isLeader)
     {
@@ -54,6 +55,9 @@ public static class HellmetStateMachine
         var canFire = hellmet._ammo >= AiStates.GetWeaponAmmoCost(hellmet._weaponType);
         var threatened = ai._playerInAggroRange || ai._combatTimer > 0f || ai._alarmTimer > 0f ||
                          world.IsBot(playerBase._id) && SquadSpotsEnemy(world, playerBase, in hellmet);
+        // Leaving combat drops the combat path, as DoAttack does when it ends combat itself.
+        if (ai._combatState == CombatState.Attacking && !(threatened && canFire))
+            ai._hasPath = false;
         ai._combatState = threatened && canFire ? CombatState.Attacking : CombatState.None;
 
         if (ai._combatState == CombatState.Attacking || ai._buildStep != BuildStep.None)
@@ -65,10 +69,18 @@ public static class HellmetStateMachine
                 return;
         }
 
-        if (isLeader && world.IsBot(playerBase._id) && TryGetFinishedBuild(world, playerBase, out var buildId))
+        if (world.IsBot(playerBase._id) && TryGetFinishedBuild(world, playerBase, out var buildId))
         {
-            Approach(ref hellmet, buildId);
-            return;
+            // A build given up on is not approached again at once: a loose box, most likely the
+            // one that stood in the way, is smashed first, which clears _ignoreBoxId.
+            if (buildId != ai._ignoreBoxId)
+            {
+                Approach(ref hellmet, buildId);
+                return;
+            }
+
+            if (TryApproachFreeBox(world, ref hellmet))
+                return;
         }
 
         if (playerBase.GetPlacementSlot() != null &&

@@ -92,8 +92,8 @@ public class AiSystem : SimulationSystem
 
     /// <summary>
     /// Steers toward the current path node and advances the index once within 0.3 units
-    /// horizontally. Returns a unit direction, or zero when there is no graph or the path is used
-    /// up, which also clears _hasPath.
+    /// horizontally, or once past it (see IsPastWaypoint). Returns a unit direction, or zero when
+    /// there is no graph or the path is used up, which also clears _hasPath.
     /// </summary>
     private Vector2 HandleWalk(World world, ref HellmetState hellmet)
     {
@@ -112,7 +112,7 @@ public class AiSystem : SimulationSystem
         var worldDirection = targetPoint - hellmet._position;
         var distance = MathF.Sqrt(worldDirection.X * worldDirection.X + worldDirection.Z * worldDirection.Z);
 
-        if (distance < 0.3f)
+        if (distance < 0.3f || IsPastWaypoint(world, in hellmet, targetNode))
         {
             hellmet._hellmetAi._pathIndex++;
             if (hellmet._hellmetAi._pathIndex >= hellmet._hellmetAi._path.Length)
@@ -125,6 +125,21 @@ public class AiSystem : SimulationSystem
         if (distance > 0f) desired = Vector2.Normalize(desired);
 
         return AvoidAllies(world, in hellmet, desired);
+    }
+
+    /// <summary>
+    /// An ally standing on a waypoint, or heading for it too, keeps a hellmet off its centre, where
+    /// the two would circle it for ever; so a waypoint short of the goal also counts once the
+    /// hellmet is past it toward the next one.
+    /// </summary>
+    private static bool IsPastWaypoint(World world, in HellmetState hellmet, PathNode waypoint)
+    {
+        var path = hellmet._hellmetAi._path;
+        var index = hellmet._hellmetAi._pathIndex;
+        if (index + 1 >= path.Length) return false;
+        var next = world._pathNodes[path[index + 1]];
+        return (next._x - waypoint._x) * (hellmet._position.X - waypoint._x - 0.5f) +
+               (next._y - waypoint._y) * (hellmet._position.Z - waypoint._y - 0.5f) > 0f;
     }
 
     /// <summary>

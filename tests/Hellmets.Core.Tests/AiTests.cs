@@ -38,18 +38,39 @@ public class AiTests
         var world = host._world;
         Worlds.At(host, 0)._position = new Vector3(2f, 0f, 2f);
 
-        var placed = false;
-        var cashedIn = false;
-        for (var tick = 0; tick < 64 * 60 && !cashedIn; tick++)
+        var bot = world._bases[1];
+        for (var tick = 0; tick < 64 * 60 && (bot._boxOrderType == BoxBuildType.Free || bot.GetPlacementSlot() != null);
+             tick++)
         {
             host.Tick();
-            var bot = world._bases[1];
-            placed |= bot._slots.Any(id => id != 0);
-            cashedIn = bot._hellmetCount > 2 || world._vehicleCount > 0 ||
+            bot = world._bases[1];
+        }
+
+        Assert.Contains(bot._slots, id => id != 0);
+        Assert.Null(bot.GetPlacementSlot());
+
+        // Any bot of the base on foot takes the finished build, not only the leader; one that gave
+        // it up smashes a loose box first, which lets it try again.
+        var buildId = bot._slots.First(id => id != 0);
+        var follower = Worlds.At(host, 1, 1);
+        ref var ai = ref follower._hellmetAi;
+        ai = default;
+        HellmetStateMachine.DecideTask(world, bot, ref follower, false);
+        Assert.Equal((BuildStep.ApproachBox, buildId), (ai._buildStep, ai._targetBoxId));
+        ai = new HellmetAI { _ignoreBoxId = buildId };
+        HellmetStateMachine.DecideTask(world, bot, ref follower, false);
+        world.GetBoxById(ai._targetBoxId, out var loose);
+        Assert.Equal((BuildStep.ApproachBox, BoxBuildType.Free), (ai._buildStep, loose._boxBuildType));
+        Assert.NotEqual(0, loose._id);
+
+        var cashedIn = false;
+        for (var tick = 0; tick < 64 * 30 && !cashedIn; tick++)
+        {
+            host.Tick();
+            cashedIn = world._bases[1]._hellmetCount > 2 || world._vehicleCount > 0 ||
                        world._items.Take(world._itemCount).Any(item => item._position.Z > 16f);
         }
 
-        Assert.True(placed);
         Assert.True(cashedIn);
     }
 
@@ -77,13 +98,24 @@ public class AiTests
     [Fact]
     public void FollowerCatchesUpWithItsPlayer()
     {
-        var host = new MatchHost(Worlds.Flat(startHellmets: 2));
+        var host = new MatchHost(Worlds.Flat(startHellmets: 3));
         Worlds.At(host, 0)._position = new Vector3(20.5f, 0f, 8.5f);
         Assert.True(FlatDistance(Worlds.At(host, 0), Worlds.At(host, 0, 1)) > 10f);
 
         Worlds.Run(host, 64 * 4);
 
         Assert.InRange(FlatDistance(Worlds.At(host, 0), Worlds.At(host, 0, 1)), 0f, 5f);
+
+        // Two followers whose ways to their formation places cross share path cells: neither may
+        // circle the shared cell for ever.
+        Worlds.At(host, 0)._position = new Vector3(15.5f, 0f, 4.5f);
+        Worlds.At(host, 0, 1)._position = new Vector3(14.5f, 0f, 19.5f);
+        Worlds.At(host, 0, 2)._position = new Vector3(16.5f, 0f, 19.5f);
+
+        Worlds.Run(host, 64 * 6);
+
+        Assert.InRange(FlatDistance(Worlds.At(host, 0), Worlds.At(host, 0, 1)), 0f, 5f);
+        Assert.InRange(FlatDistance(Worlds.At(host, 0), Worlds.At(host, 0, 2)), 0f, 5f);
     }
 
     [Fact]
@@ -169,9 +201,12 @@ public class AiTests
         HellmetStateMachine.DecideTask(world, world._bases[1], ref bot, false);
         Assert.Equal(CombatState.Attacking, bot._hellmetAi._combatState);
 
+        // Leaving combat drops the combat path, so no later task walks it.
         bot._ammo = 0;
+        bot._hellmetAi._hasPath = true;
         HellmetStateMachine.DecideTask(world, world._bases[1], ref bot, false);
         Assert.Equal(CombatState.None, bot._hellmetAi._combatState);
+        Assert.False(bot._hellmetAi._hasPath);
 
         // An enemy a squad member can see pulls the bot in without any timer.
         bot._ammo = 50;
