@@ -108,14 +108,13 @@ public static class Physics
         var min = boxCenter - boxHalfExtents;
         var max = boxCenter + boxHalfExtents;
         float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
-        var enterAxis = -1;
 
         var fromBox = new Vector2(p0.X - Math.Clamp(p0.X, min.X, max.X), p0.Z - Math.Clamp(p0.Z, min.Z, max.Z));
         if (fromBox.LengthSquared() < radius * radius)
             return true;
 
-        if (!ClipSlab(p0.X, move.X, min.X - radius, max.X + radius, 0, ref enter, ref exit, ref enterAxis) ||
-            !ClipSlab(p0.Z, move.Z, min.Z - radius, max.Z + radius, 2, ref enter, ref exit, ref enterAxis))
+        if (!ClipSlab(p0.X, move.X, min.X - radius, max.X + radius, ref enter, ref exit) ||
+            !ClipSlab(p0.Z, move.Z, min.Z - radius, max.Z + radius, ref enter, ref exit))
             return false;
 
         if (exit < 0f || enter > 1f)
@@ -292,10 +291,9 @@ public static class Physics
     {
         hitDistance = 0f;
         float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
-        var enterAxis = -1;
-        if (!ClipSlab(origin.X, direction.X, min.X, max.X, 0, ref enter, ref exit, ref enterAxis) ||
-            !ClipSlab(origin.Y, direction.Y, min.Y, max.Y, 1, ref enter, ref exit, ref enterAxis) ||
-            !ClipSlab(origin.Z, direction.Z, min.Z, max.Z, 2, ref enter, ref exit, ref enterAxis))
+        if (!ClipSlab(origin.X, direction.X, min.X, max.X, ref enter, ref exit) ||
+            !ClipSlab(origin.Y, direction.Y, min.Y, max.Y, ref enter, ref exit) ||
+            !ClipSlab(origin.Z, direction.Z, min.Z, max.Z, ref enter, ref exit))
             return false;
 
         if (exit < 0f)
@@ -309,8 +307,7 @@ public static class Physics
     /// Narrows [enter, exit], the part of the line origin + t * step inside all slabs so far, to the
     /// slab min..max on one axis. False when the line misses the slab.
     /// </summary>
-    private static bool ClipSlab(float origin, float step, float min, float max, int axis, ref float enter,
-        ref float exit, ref int enterAxis)
+    private static bool ClipSlab(float origin, float step, float min, float max, ref float enter, ref float exit)
     {
         if (MathF.Abs(step) < Epsilon)
             return origin >= min && origin <= max;
@@ -320,12 +317,7 @@ public static class Physics
         if (near > far)
             (near, far) = (far, near);
 
-        if (near > enter)
-        {
-            enter = near;
-            enterAxis = axis;
-        }
-
+        enter = MathF.Max(enter, near);
         exit = MathF.Min(exit, far);
         return enter <= exit;
     }
