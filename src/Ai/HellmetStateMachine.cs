@@ -55,10 +55,11 @@ public static class HellmetStateMachine
         var canFire = hellmet._ammo >= AiStates.GetWeaponAmmoCost(hellmet._weaponType);
         var threatened = ai._playerInAggroRange || ai._combatTimer > 0f || ai._alarmTimer > 0f ||
                          world.IsBot(playerBase._id) && SquadSpotsEnemy(world, playerBase, in hellmet);
+        var attacking = threatened && canFire;
         // Leaving combat drops the combat path, as DoAttack does when it ends combat itself.
-        if (ai._combatState == CombatState.Attacking && !(threatened && canFire))
+        if (ai._combatState == CombatState.Attacking && !attacking)
             ai._hasPath = false;
-        ai._combatState = threatened && canFire ? CombatState.Attacking : CombatState.None;
+        ai._combatState = attacking ? CombatState.Attacking : CombatState.None;
 
         if (ai._combatState == CombatState.Attacking || ai._buildStep != BuildStep.None)
             return;

@@ -32,6 +32,11 @@ public sealed class HitscanBehaviour : WeaponBehaviour
     private const float TowerHeight = 3f;
     private const float TowerRadius = 1.5f;
 
+    /// <summary>
+    /// What the nearest hit of a shot so far is; a nearer hit of any kind replaces it.
+    /// </summary>
+    private enum HitKind : byte { None, Hellmet, Vehicle, Tower, House }
+
     public HitscanBehaviour(byte damage, float range, float falloffStart, float falloffEnd)
     {
         Damage = damage;
@@ -80,8 +85,9 @@ public sealed class HitscanBehaviour : WeaponBehaviour
     private static void Fire(World world, byte shooterHellmetId, byte sourceVehicleId, Vector3 origin,
         Vector3 direction, float range, int damage, float falloffStart, float falloffEnd, byte ownerId)
     {
-        byte hellmetTarget = 0;
-        byte vehicleTarget = 0;
+        var hitKind = HitKind.None;
+        // The hellmet's or vehicle's id, or the tower's or base's index.
+        int hitId = 0;
         float nearest = range;
 
         for (int i = 0; i < world._hellmetCount; i++)
@@ -95,7 +101,8 @@ public sealed class HitscanBehaviour : WeaponBehaviour
                 continue;
 
             nearest = distance;
-            hellmetTarget = target._id;
+            hitKind = HitKind.Hellmet;
+            hitId = target._id;
         }
 
         for (int i = 0; i < world._vehicleCount; i++)
@@ -112,14 +119,12 @@ public sealed class HitscanBehaviour : WeaponBehaviour
                 continue;
 
             nearest = distance;
-            vehicleTarget = vehicle._id;
-            hellmetTarget = 0;
+            hitKind = HitKind.Vehicle;
+            hitId = vehicle._id;
         }
 
         // Structures take the same rules as blasts: towers on the owner's side are never hit, and
-        // a house only where CanDamage allows. Indexes, -1 for none.
-        int towerTarget = -1;
-        int houseTarget = -1;
+        // a house only where CanDamage allows.
 
         for (int i = 0; i < world._towerCount; i++)
         {
@@ -134,8 +139,8 @@ public sealed class HitscanBehaviour : WeaponBehaviour
                 continue;
 
             nearest = distance;
-            towerTarget = i;
-            hellmetTarget = vehicleTarget = 0;
+            hitKind = HitKind.Tower;
+            hitId = i;
         }
 
         for (int i = 0; i < world._baseCount; i++)
@@ -146,21 +151,20 @@ public sealed class HitscanBehaviour : WeaponBehaviour
                 continue;
 
             nearest = distance;
-            houseTarget = i;
-            towerTarget = -1;
-            hellmetTarget = vehicleTarget = 0;
+            hitKind = HitKind.House;
+            hitId = i;
         }
 
-        bool hit = hellmetTarget != 0 || vehicleTarget != 0 || towerTarget != -1 || houseTarget != -1;
+        bool hit = hitKind != HitKind.None;
         int dealt = ApplyFalloff(damage, falloffStart, falloffEnd, nearest);
-        if (hellmetTarget != 0)
-            DamageHellmet(world, shooterHellmetId, hellmetTarget, dealt, ownerId);
-        else if (vehicleTarget != 0)
-            DamageVehicle(world, vehicleTarget, dealt);
-        else if (towerTarget != -1)
-            DamageTower(world, towerTarget, dealt);
-        else if (houseTarget != -1)
-            world.DamageHouse(world._bases[houseTarget]._id, dealt);
+        if (hitKind == HitKind.Hellmet)
+            DamageHellmet(world, shooterHellmetId, (byte)hitId, dealt, ownerId);
+        else if (hitKind == HitKind.Vehicle)
+            DamageVehicle(world, (byte)hitId, dealt);
+        else if (hitKind == HitKind.Tower)
+            DamageTower(world, hitId, dealt);
+        else if (hitKind == HitKind.House)
+            world.DamageHouse(world._bases[hitId]._id, dealt);
 
         float drawLength = hit ? nearest : range;
         bool surfaceHit = ShotgunBehaviour.TryFindTerrainHit(world, origin, direction, drawLength, out float terrainDistance);
