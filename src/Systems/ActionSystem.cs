@@ -29,11 +29,11 @@ public class ActionSystem : SimulationSystem
             {
                 int vehicleIndex =
                     world.GetVehicleById(hellmet._vehicleInRangeId, out VehicleState vehicle);
-                // Entering needs the seat to be empty or freed by eviction, and the enter delay to
-                // have run out.
-                if (vehicleIndex != -1 &&
-                    (vehicle._hellmetId == 0 || TryEvictTeammate(world, ref vehicle, in hellmet)) &&
-                    vehicle._enterDelayTicks <= 0)
+                // Entering needs the enter delay to have run out, and the seat to be empty or freed
+                // by eviction; the delay comes first so no teammate is evicted from a vehicle that
+                // cannot be entered.
+                if (vehicleIndex != -1 && vehicle._enterDelayTicks <= 0 &&
+                    (vehicle._hellmetId == 0 || TryEvictTeammate(world, ref vehicle, in hellmet)))
                 {
                     // Both sides of the link are set together and written back, so hellmet and
                     // vehicle always agree.

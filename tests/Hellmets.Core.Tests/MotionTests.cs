@@ -241,17 +241,21 @@ public class MotionTests
     [Fact]
     public void VehicleIsEnteredDrivenSteeredAndLeft()
     {
-        var host = new MatchHost(Worlds.Flat(), bakeAiMap: false);
+        var host = new MatchHost(Worlds.Flat(startHellmets: 2), bakeAiMap: false);
         var world = host._world;
         var vehicleId = world.GetFreeId();
         world.SpawnVehicle(vehicleId, new Vector3(6.5f, 0f, 8.5f), VehicleType.Tank);
+        ref var teammate = ref Worlds.At(host, 0, 1);
+        teammate._vehicleId = vehicleId;
+        world._vehicles[0]._hellmetId = teammate._id;
 
-        // The 96-tick enter delay.
+        // The 96-tick enter delay, which also keeps the teammate seated; then it is evicted.
         Worlds.Run(host, 1, new Intent { _action = true });
-        Assert.Equal(0, Worlds.At(host, 0)._vehicleId);
+        world.GetVehicleById(vehicleId, out var waiting);
+        Assert.Equal((0, vehicleId, teammate._id), (Worlds.At(host, 0)._vehicleId, teammate._vehicleId, waiting._hellmetId));
         Worlds.Run(host, 96);
         Worlds.Run(host, 1, new Intent { _action = true });
-        Assert.Equal(vehicleId, Worlds.At(host, 0)._vehicleId);
+        Assert.Equal((vehicleId, 0), (Worlds.At(host, 0)._vehicleId, teammate._vehicleId));
 
         Worlds.Run(host, 32, new Intent { _move = new Vector2(0f, 1f) });
         world.GetVehicleById(vehicleId, out var driven);
