@@ -56,7 +56,7 @@ public class AiSystem : SimulationSystem
     /// </summary>
     private bool HandleShouldJump(World world, ref HellmetState hellmet)
     {
-        var shouldJump = hellmet._hellmetAi._jumpTimer > 0f;
+        var shouldJump = false;
         // A stalled bot is only treated as blocked while the progress watchdog is already running
         // down (_stateTimer under 1 s of its 2 s), so a brief stop does not trigger a jump.
         if (!shouldJump && hellmet._hellmetAi._jumpTimer <= 0f

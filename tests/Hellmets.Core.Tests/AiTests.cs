@@ -84,15 +84,21 @@ public class AiTests
         Worlds.At(host, 1)._weaponType = WeaponType.Pistol;
         Worlds.At(host, 0)._position = Worlds.At(host, 1)._position + new Vector3(-6f, 0f, 0f);
 
+        var botId = Worlds.At(host, 1)._id;
         var attacks = 0;
+        var jumps = 0;
         for (var tick = 0; tick < 64 * 5; tick++)
         {
             host.Tick();
             attacks += world._attackEvents.Count(e => e._playerId == 2);
+            jumps += world._moveEvents.Count(e => e.Jump && e.HellmetId == botId);
         }
 
         Assert.True(attacks > 0);
         Assert.True(Worlds.At(host, 0)._health < 100);
+        // The attack hop is checked on ticks 0 and 256 and jumps at most once each; its cooldown
+        // is no jump of its own.
+        Assert.InRange(jumps, 0, 2);
     }
 
     [Fact]
