@@ -975,7 +975,7 @@ namespace Hellmets.Core.ECS
                 }
 
                 // --- Priority 3: walking UP into a steep tile -> act as ramp
-                else if (hellmet._isGrounded & steepNext && nextMapH < mapHeight)
+                else if (hellmet._isGrounded & steepNext && nextMapH > mapHeight)
                 {
                     // Vertical velocity is cleared so the hellmet does not rise while entering a
                     // steep tile this tick.

@@ -145,6 +145,14 @@ public class MotionTests
         var hellmet = Worlds.At(host, 0);
         Assert.True(hellmet._position.X < 17.5f, hellmet._position.ToString());
         Assert.True(hellmet._externalVelocity.X < 0f || hellmet._position.X < 16.5f);
+
+        // Walking up into the steep tile stops at its edge instead of climbing onto it.
+        Worlds.At(host, 0)._position = new Vector3(13.5f, 0f, 4.5f);
+        for (var tick = 0; tick < 32; tick++)
+        {
+            Worlds.Run(host, 1, new Intent { _move = Vector2.UnitX, _look = Vector2.UnitX });
+            Assert.Equal(0f, Worlds.At(host, 0)._position.Y);
+        }
     }
 
     [Fact]
