@@ -423,7 +423,7 @@ namespace Hellmets.Core.ECS.Entities
             if (position.X > _constructionSurface._x - BackoutDistance && position.X < _constructionSurface._x + BackoutDistance &&
                 position.Y > _constructionSurface._y - BackoutDistance && position.Y < _constructionSurface._y + BackoutDistance)
             {
-                if (position.X > _constructionSurface._x && position.Y > _constructionSurface._y)
+                if (position.X > _constructionSurface._x && position.Y >= _constructionSurface._y)
                 {
                     targetPosition = Math.Abs(position.X - basePos.X) < Math.Abs(position.Y - basePos.Y) ? up : right;
                     return true;
@@ -435,13 +435,14 @@ namespace Hellmets.Core.ECS.Entities
                     return true;
                 }
 
-                if (position.X < _constructionSurface._x && position.Y < _constructionSurface._y)
+                if (position.X <= _constructionSurface._x && position.Y < _constructionSurface._y)
                 {
                     targetPosition = Math.Abs(position.X - basePos.X) < Math.Abs(position.Y - basePos.Y) ? down : left;
                     return true;
                 }
 
-                // Covers the remaining quadrant and any position lying exactly on a centre line.
+                // Covers the remaining quadrant, the centre lines above and left of the centre, and
+                // the centre itself; the branches above take the lines right of and below it.
                 targetPosition = Math.Abs(position.X - basePos.X) < Math.Abs(position.Y - basePos.Y) ? up : left;
                 return true;
             }
@@ -463,6 +464,9 @@ namespace Hellmets.Core.ECS.Entities
         /// </summary>
         public Vector2? GetPlacementSpot(byte hellmetBaseId)
         {
+            if (_constructionSurfaceDestroyed)
+                return null;
+
             var slots = _slots;
             switch (_boxOrderType)
             {
