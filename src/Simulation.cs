@@ -97,7 +97,7 @@ namespace Hellmets.Core.ECS
 
                 hellmet._boxInRangeId = GetClosestBoxInRange(world, hellmet);
                 
-                hellmet._vehicleInRangeId = GetClosesVehicleInRange(world, hellmet);
+                hellmet._vehicleInRangeId = GetClosestVehicleInRange(world, hellmet);
 
                 // The previous crushed state is kept so a hellmet already under a vehicle stays
                 // crushed after the vehicle stops. A vehicle that is stopped and was not already
@@ -235,7 +235,7 @@ namespace Hellmets.Core.ECS
         /// 45-degree cone ahead of the hellmet, or 0 if none qualifies. A vehicle qualifies if it
         /// is empty or its driver belongs to the same base.
         /// </summary>
-        private byte GetClosesVehicleInRange(World world, HellmetState hellmet)
+        private byte GetClosestVehicleInRange(World world, HellmetState hellmet)
         {
             byte best = 0;
             float bestDist = float.MaxValue;
@@ -588,17 +588,17 @@ namespace Hellmets.Core.ECS
         /// vehicles. Only X and Z of position and velocity are changed. The vertical motion belongs
         /// to SimulateHellmets.
         /// </summary>
-        private void CheckColliders(World world, ref HellmetState b, float dt)
+        private void CheckColliders(World world, ref HellmetState hellmet, float dt)
         {
             // Other hellmets
             for (int i = 0; i < world._hellmetCount; i++)
             {
                 var other = world._hellmets[i];
-                if (b._id == other._id) continue;
-                if (MathF.Abs(b._position.Y - other._position.Y) >= 1) continue;
+                if (hellmet._id == other._id) continue;
+                if (MathF.Abs(hellmet._position.Y - other._position.Y) >= 1) continue;
 
-                Vector3 p0   = b._position;
-                Vector3 p1   = p0  + b._linearVelocity * dt;
+                Vector3 p0   = hellmet._position;
+                Vector3 p1   = p0  + hellmet._linearVelocity * dt;
                 Vector3 c1   = other._position;
 
                 // A swept test first moves the hellmet back to the point of contact along this
@@ -608,25 +608,25 @@ namespace Hellmets.Core.ECS
                     // Predict where it will be when the collision happens
                     Vector3 hitPos = Vector3.Lerp(p0, p1, t0);
                     
-                    b._position = hitPos;
+                    hellmet._position = hitPos;
                 }
                 
                 // Only half the overlap is removed, because the other hellmet applies the other
                 // half when its own turn comes in the same loop.
-                if (Physics.ResolveCapsuleCapsule_PushOut(b._position, HellmetCapsuleRadius, other._position, HellmetCapsuleRadius, out var normal, out var overlap))
+                if (Physics.ResolveCapsuleCapsule_PushOut(hellmet._position, HellmetCapsuleRadius, other._position, HellmetCapsuleRadius, out var normal, out var overlap))
                 {
                     // Position correction - remove overlap
-                    b._position.X += normal.X * overlap * 0.5f;
-                    b._position.Z += normal.Z * overlap * 0.5f;
+                    hellmet._position.X += normal.X * overlap * 0.5f;
+                    hellmet._position.Z += normal.Z * overlap * 0.5f;
 
                     // Velocity response - don't decrease the Y!!!!
-                    float vn = Vector3.Dot(b._linearVelocity, normal);
+                    float vn = Vector3.Dot(hellmet._linearVelocity, normal);
                     // Only velocity heading into the contact is removed, so a hellmet can still
                     // walk away from it or slide along it.
                     if (vn < 0f)
                     {
-                        b._linearVelocity.X -= normal.X * vn;
-                        b._linearVelocity.Z -= normal.Z * vn;
+                        hellmet._linearVelocity.X -= normal.X * vn;
+                        hellmet._linearVelocity.Z -= normal.Z * vn;
                     }
                 }
             }
@@ -643,37 +643,37 @@ namespace Hellmets.Core.ECS
                 
                 // AABB of the box
                 
-                float bottom = b._position.Y,           top = b._position.Y + 2f;
+                float bottom = hellmet._position.Y,           top = hellmet._position.Y + 2f;
                 float boxBot = box._position.Y - boxSize.Y / 2, boxTop = box._position.Y + boxSize.Y / 2;
 
                 // Boxes lifted more than 2 units above the terrain are skipped, as are boxes that
                 // do not overlap the 2-unit-tall body vertically.
                 if (box._position.Y > mapHeight + 2f || bottom >= boxTop || top <= boxBot) continue;
 
-                Vector3 b0 = b._position;
+                Vector3 b0 = hellmet._position;
                 // The sweep ignores vertical velocity so jumping does not create false wall hits.
-                Vector3 b1 = b0  + new Vector3(b._linearVelocity.X, 0, b._linearVelocity.Z) * dt;
+                Vector3 b1 = b0  + new Vector3(hellmet._linearVelocity.X, 0, hellmet._linearVelocity.Z) * dt;
                 
                 if (Physics.CapsuleVsAABB(b0, b1, HellmetCapsuleRadius, box._position, boxSize / 2, out var t, out var hitNormal)
                     && hitNormal.LengthSquared() > .000001f)
                 {
                     // project the hellmet velocity onto the wall plane
-                    Vector3 proj = b._linearVelocity.ProjectOnPlane(hitNormal);
-                    b._linearVelocity.X = proj.X;
-                    b._linearVelocity.Z = proj.Z;
+                    Vector3 proj = hellmet._linearVelocity.ProjectOnPlane(hitNormal);
+                    hellmet._linearVelocity.X = proj.X;
+                    hellmet._linearVelocity.Z = proj.Z;
                 }
                 
-                if (Physics.ResolveCapsuleAABB_PushOut(ref b._position, HellmetCapsuleRadius, box._position, .5f, out var n, out var d))
+                if (Physics.ResolveCapsuleAABB_PushOut(ref hellmet._position, HellmetCapsuleRadius, box._position, .5f, out var n, out var d))
                 {
-                    b._position.X += n.X * d;
-                    b._position.Z += n.Z * d;
+                    hellmet._position.X += n.X * d;
+                    hellmet._position.Z += n.Z * d;
                     
-                    float vn = Vector3.Dot(b._linearVelocity, n);
+                    float vn = Vector3.Dot(hellmet._linearVelocity, n);
                     
                     if (vn < 0f)
                     {
-                        b._linearVelocity.X -= n.X * vn;
-                        b._linearVelocity.Z -= n.Z * vn;
+                        hellmet._linearVelocity.X -= n.X * vn;
+                        hellmet._linearVelocity.Z -= n.Z * vn;
                     }
                 }
             }
@@ -684,17 +684,17 @@ namespace Hellmets.Core.ECS
                 if (!world.TryGetHouseBounds(i, out var min, out var max)) continue;
                 // A hellmet at or above the roof height is not pushed, so it can stand on the
                 // roof.
-                if (b._position.Y >= max.Y - .000001f) continue;
-                if (!Physics.ResolveCapsuleAABB_PushOut(ref b._position, HellmetCapsuleRadius, min, max, out var n, out var depth)) continue;
+                if (hellmet._position.Y >= max.Y - .000001f) continue;
+                if (!Physics.ResolveCapsuleAABB_PushOut(ref hellmet._position, HellmetCapsuleRadius, min, max, out var n, out var depth)) continue;
 
-                b._position.X += n.X * depth;
-                b._position.Z += n.Z * depth;
+                hellmet._position.X += n.X * depth;
+                hellmet._position.Z += n.Z * depth;
 
-                float vn = Vector3.Dot(b._linearVelocity, n);
+                float vn = Vector3.Dot(hellmet._linearVelocity, n);
                 if (vn < 0f)
                 {
-                    b._linearVelocity.X -= n.X * vn;
-                    b._linearVelocity.Z -= n.Z * vn;
+                    hellmet._linearVelocity.X -= n.X * vn;
+                    hellmet._linearVelocity.Z -= n.Z * vn;
                 }
             }
 
@@ -703,19 +703,19 @@ namespace Hellmets.Core.ECS
             {
                 var tower = world._towers[i];
                 // Towers block up to 3 units above their base, with a collision radius of 1.5.
-                if (b._position.Y >= tower._position.Y + 3f) continue;
+                if (hellmet._position.Y >= tower._position.Y + 3f) continue;
                 
-                if (!Physics.ResolveCapsuleCapsule_PushOut(b._position, HellmetCapsuleRadius, tower._position, 1.5f, out var n, out var d)) continue;
+                if (!Physics.ResolveCapsuleCapsule_PushOut(hellmet._position, HellmetCapsuleRadius, tower._position, 1.5f, out var n, out var d)) continue;
 
-                b._position.X += n.X * d;
-                b._position.Z += n.Z * d;
+                hellmet._position.X += n.X * d;
+                hellmet._position.Z += n.Z * d;
 
-                float vn = Vector3.Dot(b._linearVelocity, n);
+                float vn = Vector3.Dot(hellmet._linearVelocity, n);
                 
                 if (vn < 0f)
                 {
-                    b._linearVelocity.X -= n.X * vn;
-                    b._linearVelocity.Z -= n.Z * vn;
+                    hellmet._linearVelocity.X -= n.X * vn;
+                    hellmet._linearVelocity.Z -= n.Z * vn;
                 }
             }
             
@@ -726,20 +726,20 @@ namespace Hellmets.Core.ECS
                 // A moving vehicle does not push; it crushes instead, in BuildSensors. A crushed
                 // hellmet is not pushed either.
                 if (MathF.Abs(vehicle._throttle) > .000001f) continue;      // moving vehicle: crush only
-                if (b._isCrushed) continue;
-                if (MathF.Abs(b._position.Y - vehicle._position.Y) > 2f) continue;
+                if (hellmet._isCrushed) continue;
+                if (MathF.Abs(hellmet._position.Y - vehicle._position.Y) > 2f) continue;
                 
-                if (!Physics.ResolveCapsuleVehicle_PushOut(b._position, HellmetCapsuleRadius, vehicle._position, vehicle._rotationBottom, 0.8f, 1f, out var n, out var depth)) continue;
+                if (!Physics.ResolveCapsuleVehicle_PushOut(hellmet._position, HellmetCapsuleRadius, vehicle._position, vehicle._rotationBottom, 0.8f, 1f, out var n, out var depth)) continue;
                 
-                b._position.X += n.X * depth;
-                b._position.Z += n.Z * depth;
+                hellmet._position.X += n.X * depth;
+                hellmet._position.Z += n.Z * depth;
 
-                float vn = Vector3.Dot(b._linearVelocity, n);
+                float vn = Vector3.Dot(hellmet._linearVelocity, n);
 
                 if (vn < 0f)
                 {
-                    b._linearVelocity.X -= n.X * vn;
-                    b._linearVelocity.Z -= n.Z * vn;
+                    hellmet._linearVelocity.X -= n.X * vn;
+                    hellmet._linearVelocity.Z -= n.Z * vn;
                 }
             }
         }
@@ -749,37 +749,37 @@ namespace Hellmets.Core.ECS
         /// height-1). Only the outward velocity component is zeroed, so the hellmet can still move
         /// back inward.
         /// </summary>
-        private void CheckBorders(World world, ref HellmetState b, float dt)
+        private void CheckBorders(World world, ref HellmetState hellmet, float dt)
         {
             // Predict one tick ahead
-            var predictedMove = (b._linearVelocity + b._externalVelocity) * dt;
-            var lookPos = b._position + predictedMove;
+            var predictedMove = (hellmet._linearVelocity + hellmet._externalVelocity) * dt;
+            var lookPos = hellmet._position + predictedMove;
 
             // Clamp against the map borders
             if (lookPos.X >= world._width - 1)
             {
-                b._linearVelocity.X  = MathF.Min(0f, b._linearVelocity.X);
-                b._externalVelocity.X = MathF.Min(0f, b._externalVelocity.X);
+                hellmet._linearVelocity.X  = MathF.Min(0f, hellmet._linearVelocity.X);
+                hellmet._externalVelocity.X = MathF.Min(0f, hellmet._externalVelocity.X);
                 // The 1e-6 offset keeps X strictly below width - 1, inside the half-open range.
-                b._position.X = world._width - 1 - .000001f;
+                hellmet._position.X = world._width - 1 - .000001f;
             }
             if (lookPos.X < 1)
             {
-                b._linearVelocity.X  = MathF.Max(0f,  b._linearVelocity.X);
-                b._externalVelocity.X = MathF.Max(0f, b._externalVelocity.X);
-                b._position.X = 1;
+                hellmet._linearVelocity.X  = MathF.Max(0f,  hellmet._linearVelocity.X);
+                hellmet._externalVelocity.X = MathF.Max(0f, hellmet._externalVelocity.X);
+                hellmet._position.X = 1;
             }
             if (lookPos.Z >= world._height - 1)
             {
-                b._linearVelocity.Z  = MathF.Min(0f, b._linearVelocity.Z);
-                b._externalVelocity.Z = MathF.Min(0f, b._externalVelocity.Z);
-                b._position.Z = world._height - 1 - .000001f;
+                hellmet._linearVelocity.Z  = MathF.Min(0f, hellmet._linearVelocity.Z);
+                hellmet._externalVelocity.Z = MathF.Min(0f, hellmet._externalVelocity.Z);
+                hellmet._position.Z = world._height - 1 - .000001f;
             }
             if (lookPos.Z < 1)
             {
-                b._linearVelocity.Z  = MathF.Max(0f,  b._linearVelocity.Z);
-                b._externalVelocity.Z = MathF.Max(0f, b._externalVelocity.Z);
-                b._position.Z = 1;
+                hellmet._linearVelocity.Z  = MathF.Max(0f,  hellmet._linearVelocity.Z);
+                hellmet._externalVelocity.Z = MathF.Max(0f, hellmet._externalVelocity.Z);
+                hellmet._position.Z = 1;
             }
         }
 
@@ -1177,9 +1177,9 @@ namespace Hellmets.Core.ECS
 
                 float dxC = box._position.X - vehicle._position.X;
                 float dzC = box._position.Z - vehicle._position.Z;
-                float dstSqrC = dxC * dxC + dzC * dzC;
+                float distSqrC = dxC * dxC + dzC * dzC;
                 
-                if (distSqrN < dstSqrC) return true;
+                if (distSqrN < distSqrC) return true;
             }
             return false;
         }
@@ -1420,10 +1420,10 @@ namespace Hellmets.Core.ECS
         /// uphill part of its own velocity is removed. It then moves without wall checks and snaps
         /// to terrain.
         /// </summary>
-        private static void SimulateSliding(World world, ref HellmetState b, float dt)
+        private static void SimulateSliding(World world, ref HellmetState hellmet, float dt)
         {
             // Step 4: accelerate along the slide direction
-            Vector3 dir = world.GetSlideDirection(b._position);
+            Vector3 dir = world.GetSlideDirection(hellmet._position);
 
             if (dir != Vector3.Zero)
             {
@@ -1436,35 +1436,35 @@ namespace Hellmets.Core.ECS
                     const float slideAccel = 25f;
                     
                     // At 64 tps this adds 25 * 0.015625 ≈ 0.39 units/s per tick.
-                    b._externalVelocity.X += dirXZ.X * slideAccel * dt;
-                    b._externalVelocity.Z += dirXZ.Z * slideAccel * dt;
+                    hellmet._externalVelocity.X += dirXZ.X * slideAccel * dt;
+                    hellmet._externalVelocity.Z += dirXZ.Z * slideAccel * dt;
 
                     // Project linearVelocity onto the slide direction so it gets captured
-                    var vXZ = new Vector3(b._linearVelocity.X, 0, b._linearVelocity.Z);
+                    var vXZ = new Vector3(hellmet._linearVelocity.X, 0, hellmet._linearVelocity.Z);
                     var projection = Vector3.Dot(vXZ, dirXZ);
                     
                     // Only the uphill component is cancelled. Downhill and sideways motion are
                     // kept.
                     if (projection < 0)
                     {
-                        b._linearVelocity.X -= dirXZ.X * projection;
-                        b._linearVelocity.Z -= dirXZ.Z * projection;
+                        hellmet._linearVelocity.X -= dirXZ.X * projection;
+                        hellmet._linearVelocity.Z -= dirXZ.Z * projection;
                     }
                 }
             }
 
             // Step 5: move without wall checks, keeping external velocity
-            TryMoveXZ(world, ref b._position, ref b._linearVelocity, ref b._externalVelocity, b._position.Y, dt, false, false);
+            TryMoveXZ(world, ref hellmet._position, ref hellmet._linearVelocity, ref hellmet._externalVelocity, hellmet._position.Y, dt, false, false);
 
             // Step 6: snap to terrain
-            SnapToGround(world, ref b, 0f);
+            SnapToGround(world, ref hellmet, 0f);
         }
 
-        private static void SnapToGround(World world, ref HellmetState b, float boxHeight)
+        private static void SnapToGround(World world, ref HellmetState hellmet, float boxHeight)
         {
-            b._position.Y = world.GetMapHeight(b._position.X, b._position.Z) + boxHeight;
+            hellmet._position.Y = world.GetMapHeight(hellmet._position.X, hellmet._position.Z) + boxHeight;
             // Only falling speed is cleared, so an upward velocity survives the snap.
-            if (b._linearVelocity.Y < 0) b._linearVelocity.Y = 0;
+            if (hellmet._linearVelocity.Y < 0) hellmet._linearVelocity.Y = 0;
         }
 
         private static void DampExternal(ref Vector3 v, float factor) { v.X *= factor; v.Z *= factor; }

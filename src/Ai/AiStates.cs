@@ -843,13 +843,13 @@ public static class AiStates
         // The base slot index picks one of four diagonal offsets of 2 units. A fifth hellmet wraps
         // around to the first offset. A hellmet not listed in its base stands on the target
         // itself.
-        Vector2 formationPos = slot == -1 ? targetPos : targetPos + SFormationOffsets[slot % SFormationOffsets.Length];
+        Vector2 formationPos = slot == -1 ? targetPos : targetPos + FormationOffsets[slot % FormationOffsets.Length];
         if (TryGetBackoutTarget(world, ownBase, formationPos, out Vector2 backout))
             return backout;
         return formationPos;
     }
 
-    public static readonly Vector2[] SFormationOffsets =
+    public static readonly Vector2[] FormationOffsets =
     [
         new(-2f, -2f),
         new(2f, -2f),

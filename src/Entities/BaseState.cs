@@ -250,9 +250,9 @@ namespace Hellmets.Core.ECS.Entities
             index = slot.Value;
             var basePosition = new Vector2((float)_constructionSurface._x, (float)_constructionSurface._y);
             // Slots 4..7 map to the same cell offsets as 0..3. For example, slot 6 uses cell 2.
-            var td = slot.Value % 4;
+            var floorCell = slot.Value % 4;
 
-            var preferredOffset = GetFloorCellOffset(td);
+            var preferredOffset = GetFloorCellOffset(floorCell);
             placementSpot = basePosition + preferredOffset;
             // Offsets are always ±0.5, so the signs are never taken from zero.
             var signX = preferredOffset.X > 0f ? 1f : -1f;
@@ -276,7 +276,7 @@ namespace Hellmets.Core.ECS.Entities
 
             for (var i = 0; i < 4; i++)
             {
-                if (i == td)
+                if (i == floorCell)
                     continue;
 
                 // Occupied floor cells are never chosen.

@@ -78,12 +78,12 @@ namespace Hellmets.Core.ECS.Entities
             // The three size flags share one byte: bit 2 is X, bit 1 is Y, bit 0 is Z; this layout
             // must match CreateSnapshot and ApplyDeltaSnapshot.
             byte flags = other._flags;
-            bool s_x = (flags & 0b0000_0100) != 0;
-            bool s_y = (flags & 0b0000_0010) != 0;
-            bool s_z = (flags & 0b0000_0001) != 0;
-            if (_sizeX != s_x) return true;
-            if (_sizeY != s_y) return true;
-            if (_sizeZ != s_z) return true;
+            bool sizeX = (flags & 0b0000_0100) != 0;
+            bool sizeY = (flags & 0b0000_0010) != 0;
+            bool sizeZ = (flags & 0b0000_0001) != 0;
+            if (_sizeX != sizeX) return true;
+            if (_sizeY != sizeY) return true;
+            if (_sizeZ != sizeZ) return true;
 
             // Squared-length threshold 0.01 means a drift up to 0.1 units is still treated as
             // matching.

@@ -916,12 +916,12 @@ public class World
 	/// player's base, the hellmet it currently controls and any vehicle that hellmet drives
 	/// keep their predicted state.
 	/// </summary>
-	public void ApplyUnpredicted(ReconcileData data, byte localePlayerId)
+	public void ApplyUnpredicted(ReconcileData data, byte localPlayerId)
 	{
 		// Only the hellmet count is adopted; box, item, projectile and tower counts stay as
 		// predicted.
 		_hellmetCount = data._hellmetCount;
-		var localBaseIndex = localePlayerId - 1;
+		var localBaseIndex = localPlayerId - 1;
 		// The fully-predicted hellmet is the local base's active one in the snapshot.
 		var predictedHellmetId = data._baseModels[localBaseIndex]._activeHellmetIndex >= 0
 			? (byte?)data._baseModels[localBaseIndex]._hellmetIds[data._baseModels[localBaseIndex]._activeHellmetIndex]
@@ -1917,22 +1917,22 @@ public class World
 			return true;
 		}
 
-		var height00 = GetMapHeight(cx, cz);
-		var height1100 = GetMapHeight(cx + 1, cz);
-		var height0011 = GetMapHeight(cx, cz + 1);
-		var height1111 = GetMapHeight(cx + 1, cz + 1);
+		var h00 = GetMapHeight(cx, cz);
+		var h10 = GetMapHeight(cx + 1, cz);
+		var h01 = GetMapHeight(cx, cz + 1);
+		var h11 = GetMapHeight(cx + 1, cz + 1);
 
 		// A cell is too steep when any edge or diagonal rises by about one height unit (eight raw
 		// samples) or more.
-		return MathF.Abs(height00 - height1100) >= threshold ||
-		       MathF.Abs(height00 - height0011) >= threshold ||
-		       MathF.Abs(height1100 - height1111) >= threshold ||
-		       MathF.Abs(height0011 - height1111) >= threshold ||
-		       MathF.Abs(height00 - height1111) >= threshold ||
-		       MathF.Abs(height1100 - height0011) >= threshold;
+		return MathF.Abs(h00 - h10) >= threshold ||
+		       MathF.Abs(h00 - h01) >= threshold ||
+		       MathF.Abs(h10 - h11) >= threshold ||
+		       MathF.Abs(h01 - h11) >= threshold ||
+		       MathF.Abs(h00 - h11) >= threshold ||
+		       MathF.Abs(h10 - h01) >= threshold;
 	}
 
-	public bool GetIsTooSteep(Vector3 bPosition) => GetIsTooSteep((int)bPosition.X, (int)bPosition.Z);
+	public bool GetIsTooSteep(Vector3 position) => GetIsTooSteep((int)position.X, (int)position.Z);
 
 	/// <summary>
 	/// Downhill contribution of one edge between two corner heights; zero when the edge is

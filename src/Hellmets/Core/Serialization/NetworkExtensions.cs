@@ -495,7 +495,7 @@ public static class NetworkExtensions
         writer.WriteByte(projectileTypeByte);
     }
 
-    public static ProjectileModel ProjectileModel(this ref NetBufferReader reader)
+    public static ProjectileModel ReadProjectileModel(this ref NetBufferReader reader)
     {
         byte id = reader.ReadByte();
         Vector3 position = ReadVector3Packed(ref reader);
@@ -832,7 +832,7 @@ public static class NetworkExtensions
 
         var projectileModels = new ProjectileModel[data._projectileCount];
         for (int i = 0; i < data._projectileCount; i++)
-            projectileModels[i] = ProjectileModel(ref reader);
+            projectileModels[i] = ReadProjectileModel(ref reader);
 
         var towerModels = new TowerModel[data._towerCount];
         for (int i = 0; i < data._towerCount; i++)
