@@ -494,8 +494,6 @@ namespace Hellmets.Core.ECS
                     var gridPos = box._position.ConvertPositionToGrid();
 
                     var isFree = !world.BoxCanBePlaced(gridPos._x, gridPos._y);
-                    
-                    var posGridPos = box._position.ConvertPositionToGrid();
 
                     // If we hit ground or we hit a box
                     if (repositionedHeight + .5f + .000001f >= box._position.Y && isFree)
@@ -504,7 +502,7 @@ namespace Hellmets.Core.ECS
                         box._maxRebounceHeight = (sbyte)repositionedHeight;
                     }
 
-                    if (v.Y < 0 && box._position.Y <= mapHeight + 1.5f && world.HasBoxAt(posGridPos._x, posGridPos._y, out var boxHeight, box._id))
+                    if (v.Y < 0 && box._position.Y <= mapHeight + 1.5f && world.HasBoxAt(gridPos._x, gridPos._y, out var boxHeight, box._id))
                     {
                         box._maxRebounceHeight = (sbyte)repositionedHeight;
                     }
@@ -975,7 +973,7 @@ namespace Hellmets.Core.ECS
                 }
 
                 // --- Priority 3: walking UP into a steep tile -> act as ramp
-                else if (hellmet._isGrounded & steepNext && nextMapH > mapHeight)
+                else if (hellmet._isGrounded && steepNext && nextMapH > mapHeight)
                 {
                     // Vertical velocity is cleared so the hellmet does not rise while entering a
                     // steep tile this tick.
@@ -989,17 +987,14 @@ namespace Hellmets.Core.ECS
                 // --- Priority 4: normal grounded walking
                 else if (hellmet._isGrounded)
                 {
-                    var nextPosition = hellmet._position + (hellmet._linearVelocity + hellmet._externalVelocity) * dt;
-                    var nextMapHeight = world.GetMapHeight(nextPosition.X, nextPosition.Z);
-
                     // Only the box under the next position matters for the snap below.
-                    world.IsOnBox(nextPosition, HellmetCapsuleRadius, out var nextStandingBoxHeight, out _);
+                    world.IsOnBox(nextPos, HellmetCapsuleRadius, out var nextStandingBoxHeight, out _);
 
                     // commit XZ first - circle check matches the renderer footprint
-                    hellmet._position = nextPosition;
+                    hellmet._position = nextPos;
 
                     // snap to ground only if the footprint still touches it (edge-detect ledges)
-                    if (Physics.CheckCylinderFootprint(nextPosition, HellmetCapsuleRadius, nextMapHeight + nextStandingBoxHeight, hellmet._linearVelocity))
+                    if (Physics.CheckCylinderFootprint(nextPos, HellmetCapsuleRadius, nextMapH + nextStandingBoxHeight, hellmet._linearVelocity))
                     {
                         // If the footprint no longer touches ground, Y is left unchanged. The next
                         // BuildSensors then reports the hellmet as airborne and gravity takes
@@ -1071,7 +1066,7 @@ namespace Hellmets.Core.ECS
         /// </summary>
         private static bool WouldHitOtherVehicle(World world, byte selfId, Vector3 currentPos, Vector3 nextPos)
         {
-            const float sepMinSqr = (2f) * (2f);
+            const float sepMinSqr = 2f * 2f;
 
             for (int i = 0; i < world._vehicleCount; i++)
             {

@@ -88,9 +88,7 @@ namespace Hellmets.Core.ECS.Entities
         /// </summary>
         public void GetHouseBounds(float groundHeight, out Vector3 min, out Vector3 max)
         {
-            var baseWidth = _baseHousePosition._x;
-            var baseWidthMax = _baseHousePosition._y;
-            var housePosition = new Vector2(baseWidth, baseWidthMax);
+            var housePosition = new Vector2(_baseHousePosition._x, _baseHousePosition._y);
             var houseHeight = 2;
             var houseSideSize = 2;
 
@@ -248,7 +246,7 @@ namespace Hellmets.Core.ECS.Entities
                 return null;
 
             index = slot.Value;
-            var basePosition = new Vector2((float)_constructionSurface._x, (float)_constructionSurface._y);
+            var basePosition = new Vector2(_constructionSurface._x, _constructionSurface._y);
             // Slots 4..7 map to the same cell offsets as 0..3. For example, slot 6 uses cell 2.
             var floorCell = slot.Value % 4;
 

@@ -2277,19 +2277,19 @@ public class World
 			towerModels[i] = _towers[i].CreateSnapshot();
 		}
 
-		var hitScanEvents = new System.Collections.Generic.List<HitScanEvent>();
+		var hitScanEvents = new List<HitScanEvent>();
 		for (var i = 0; i < _hitScanEvents.Count; i++)
 		{
 			hitScanEvents.Add(_hitScanEvents[i]);
 		}
 
-		var meleeEvents = new System.Collections.Generic.List<MeleeEvent>();
+		var meleeEvents = new List<MeleeEvent>();
 		for (var i = 0; i < _meleeEvents.Count; i++)
 		{
 			meleeEvents.Add(_meleeEvents[i]);
 		}
 
-		var lostEvents = new System.Collections.Generic.List<LostEvent>();
+		var lostEvents = new List<LostEvent>();
 		for (var i = 0; i < _lostEvents.Count; i++)
 		{
 			lostEvents.Add(_lostEvents[i]);

@@ -183,7 +183,7 @@ public class AiSystem : SimulationSystem
         // returned instead of a near-zero vector.
         return length < 0.05f
             ? new Vector2(-move.Y, move.X)
-            : (Vector2)(blended / length);
+            : blended / length;
     }
 
     /// <summary>
