@@ -159,7 +159,7 @@ namespace Hellmets.Core.ECS
                             var a = new Vector2(selfPos.X, selfPos.Z);
                             var b = new Vector2(other._position.X, other._position.Z);
                             // Compare squared distances to avoid sqrt - aggro range 12 -> 144
-                            hellmet._hellmetAi._playerInAggroRange = Vector2.DistanceSquared(a, b) < 12f * 12f;
+                            hellmet._hellmetAi._playerInAggroRange = Vector2.DistanceSquared(a, b) < AiStates.SquadAggroRadius * AiStates.SquadAggroRadius;
                         }
 
                         // no enemy hellmet in range: bots also aggro on nearby enemy structures so
@@ -172,7 +172,7 @@ namespace Hellmets.Core.ECS
                                 var tower = world._towers[j];
                                 if (world.AreAllied(tower._ownerId, @base._id)) continue;
                                 var t = new Vector2(tower._position.X, tower._position.Z);
-                                hellmet._hellmetAi._playerInAggroRange = Vector2.DistanceSquared(botAggro, t) < 14f * 14f;
+                                hellmet._hellmetAi._playerInAggroRange = Vector2.DistanceSquared(botAggro, t) < AiStates.StructureAggroRadius * AiStates.StructureAggroRadius;
                             }
 
                             for (var j = 0; j < world._baseCount && !hellmet._hellmetAi._playerInAggroRange; j++)
@@ -181,7 +181,7 @@ namespace Hellmets.Core.ECS
                                 if (world.AreAllied(otherBase._id, @base._id)) continue;
                                 if (!otherBase.HasStandingHouse) continue;
                                 var h = new Vector2(otherBase._baseHousePosition._x, otherBase._baseHousePosition._y);
-                                hellmet._hellmetAi._playerInAggroRange = Vector2.DistanceSquared(botAggro, h) < 14f * 14f;
+                                hellmet._hellmetAi._playerInAggroRange = Vector2.DistanceSquared(botAggro, h) < AiStates.StructureAggroRadius * AiStates.StructureAggroRadius;
                             }
                         }
 

@@ -149,7 +149,7 @@ public static class AiStates
             hellmet._hellmetAi._targetBoxId = closest._id;
             hellmet._hellmetAi._hasPath = false;
             // A new target gets a 2 s reach timer. Keeping an existing target does not reset it.
-            hellmet._hellmetAi._stateTimer = 2f;
+            hellmet._hellmetAi._stateTimer = StuckTimeout;
         }
 
         if (world.GetBoxById(hellmet._hellmetAi._targetBoxId, out BoxState box) == StatusCode.BoxNotFound)
@@ -404,7 +404,7 @@ public static class AiStates
             hellmet._hellmetAi._hasPath = false;
             // Entering gets its own 2 s timer in _stateTimer. The 3 s AwaitVehicleTimeout runs on
             // _buildStepTimer.
-            hellmet._hellmetAi._stateTimer = 2f;
+            hellmet._hellmetAi._stateTimer = StuckTimeout;
             hellmet._hellmetAi._buildStep = BuildStep.EnterVehicle;
             return;
         }

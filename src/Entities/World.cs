@@ -1718,7 +1718,7 @@ public class World
 
 			// Evenly spread starting angle keeps the burst looking scattered, with a hash-
 			// derived jitter so neighbouring drops do not travel back-to-back.
-			var spreadStep = 6.2831855f / itemCount;
+			var spreadStep = MathF.Tau / itemCount;
 			var jitter = (((itemSeed >> 8) % 1000u) / 1000f - 0.5f) * spreadStep * 0.6f;
 			var angle = i * spreadStep + jitter;
 

@@ -70,7 +70,7 @@ public class AiSystem : SimulationSystem
             if (horizontalSpeed < BoxBlockedSpeedThreshold)
             {
                 shouldJump = true;
-                hellmet._hellmetAi._jumpTimer = 1f;
+                hellmet._hellmetAi._jumpTimer = BoxJumpCooldown;
             }
         }
 
@@ -200,7 +200,7 @@ public class AiSystem : SimulationSystem
         var goal = world._pathNodes[path[^1]];
         SetPath(world, ref hellmet, new Vector2(goal._x + 0.5f, goal._y + 0.5f));
         // Re-arms the watchdog so a failed re-plan is not retried on every tick.
-        hellmet._hellmetAi._stateTimer = 2f;
+        hellmet._hellmetAi._stateTimer = AiStates.StuckTimeout;
     }
 
     private BoxBuildType PickBotBuildOrder(World world, byte baseId)
@@ -290,7 +290,7 @@ public class AiSystem : SimulationSystem
                     ProgressDistance * ProgressDistance)
                 {
                     hellmet._hellmetAi._progressAnchor = ground;
-                    hellmet._hellmetAi._stateTimer = 2f;
+                    hellmet._hellmetAi._stateTimer = AiStates.StuckTimeout;
                 }
                 else
                 {
