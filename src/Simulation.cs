@@ -1417,7 +1417,7 @@ namespace Hellmets.Core.ECS
         /// </summary>
         private static void SimulateSliding(World world, ref HellmetState hellmet, float dt)
         {
-            // Step 4: accelerate along the slide direction
+            // Accelerate along the slide direction
             Vector3 dir = world.GetSlideDirection(hellmet._position);
 
             if (dir != Vector3.Zero)
@@ -1448,10 +1448,10 @@ namespace Hellmets.Core.ECS
                 }
             }
 
-            // Step 5: move without wall checks, keeping external velocity
+            // Move without wall checks, keeping external velocity
             TryMoveXZ(world, ref hellmet._position, ref hellmet._linearVelocity, ref hellmet._externalVelocity, hellmet._position.Y, dt, false, false);
 
-            // Step 6: snap to terrain
+            // Snap to terrain
             SnapToGround(world, ref hellmet, 0f);
         }
 

@@ -20,8 +20,7 @@ public class BoxSystem : SimulationSystem
             var box = world._boxes[i];
             box._maxRebounceHeight = -1;
             var cell = Algorithms.ConvertPositionToGrid(box._position);
-            // The box's own id is passed along, presumably so its current cell is not treated as
-            // taken.
+            // The box's own id is passed along so its current cell is not treated as taken.
             var target = world.GetNearbyBoxSpace(cell, box._id);
             box._linearVelocity = Algorithms.CalculateLinearVelocityToGrid(target, box._position);
             world._boxes[i] = box;
