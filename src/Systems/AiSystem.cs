@@ -59,7 +59,7 @@ public class AiSystem : SimulationSystem
         var shouldJump = false;
         // A stalled bot is only treated as blocked while the progress watchdog is already running
         // down (_stateTimer under 1 s of its 2 s), so a brief stop does not trigger a jump.
-        if (!shouldJump && hellmet._hellmetAi._jumpTimer <= 0f
+        if (hellmet._hellmetAi._jumpTimer <= 0f
                         && hellmet._hellmetAi._hasPath
                         && hellmet._boxInRangeId != 0
                         && hellmet._boxInRangeId != hellmet._hellmetAi._targetBoxId
